@@ -43,7 +43,7 @@ namespace LobbyPatches.Features.Security
             // Any result other than Nothing changed what is stored, so it is saved. Only Added
             // counts as a new block for the return value and the Changed event.
             BlocklistAdd result = Entries.Add(userId, name, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            if (result == BlocklistAdd.Nothing)
+            if (result == BlocklistAdd.None)
             {
                 return false;
             }

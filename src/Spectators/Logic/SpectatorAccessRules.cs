@@ -24,6 +24,6 @@ internal static class SpectatorAccessRules
 
     internal static bool AllowsHearing(SpectatorAccess access)
     {
-        return access >= SpectatorAccess.Voices;
+        return access >= SpectatorAccess.Hear;
     }
 }
