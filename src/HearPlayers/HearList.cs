@@ -1,3 +1,4 @@
+using LobbyPatches.Features.Menus;
 using Photon.Pun;
 using System.Collections.Generic;
 using UnityEngine;

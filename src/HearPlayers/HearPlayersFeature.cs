@@ -74,6 +74,6 @@ internal sealed class HearPlayersFeature : Feature {
 		// Returns true without raising anything for a null or local player, or while the feature
 		// is off.
 		if (!IsActive || player == null || player.IsLocal) return true;
-		return PlayerActionEventArgs.Raise(HearClicked, player, this);
+		return PlayerActionEventArgs.Raise(HearClicked, player, this, nameof(HearClicked));
 	}
 }

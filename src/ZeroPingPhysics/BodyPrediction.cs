@@ -83,7 +83,7 @@ internal sealed partial class BodyPrediction
 
     internal bool OnLocalGrabEnded() => _life.OnLocalGrabEnded();
 
-    /// <summary>No further predicting. <paramref name="snap"/> jumps straight to the host instead of handing back smoothly.</summary>
+    /// <summary>No further predicting. <paramref name="snap"/> snaps back to the host, teleporting when far off, instead of handing back smoothly.</summary>
     internal void End(bool snap)
     {
         Verdict verdict = _life.End(snap, null);

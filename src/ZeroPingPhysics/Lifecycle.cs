@@ -451,7 +451,7 @@ internal sealed class Lifecycle
         return new Verdict(Transition.Blend, reason);
     }
 
-    internal Verdict End(bool snap, string? reason) => End(snap ? Transition.EndTeleport : Transition.EndBlend, reason);
+    internal Verdict End(bool snap, string? reason) => End(snap ? Transition.EndSnap : Transition.EndSmooth, reason);
 
     private Verdict End(Transition transition, string? reason)
     {

@@ -209,7 +209,7 @@ internal sealed class PredictedBody : IGameBody
         if (!_core.OnLocalGrabEnded()) return;
 
         Object.playerGrabbing.Remove(grabber);
-        _cartRole?.Release(grabber, restoreMass: true);
+        _cartRole?.Release(grabber, evenIfHostAdded: true);
 
         // This is captured before the scope is entered, so the log can show our own strength
         // beside the one in effect during the throw.
@@ -244,7 +244,7 @@ internal sealed class PredictedBody : IGameBody
         if (_awaitingGrabConfirm && _localGrabber && Object)
         {
             Object.playerGrabbing.Remove(_localGrabber);
-            _cartRole?.Release(_localGrabber, restoreMass: false);
+            _cartRole?.Release(_localGrabber, evenIfHostAdded: false);
         }
 
         _awaitingGrabConfirm = false;
@@ -278,7 +278,7 @@ internal sealed class PredictedBody : IGameBody
     BodyState IGameBody.Host => new BodyState(
         View.receivedPosition, View.receivedRotation, View.receivedVelocity, View.receivedAngularVelocity);
 
-    string IGameBody.CannotPredictReason => Prediction.CannotPredictReason(Object, modded: true);
+    string IGameBody.CannotPredictReason => Prediction.CannotPredictReason(Object, ignoreRemoteHolders: true);
 
     bool IGameBody.HeldByRemotePlayer => Prediction.HeldByRemotePlayer(Object);
 
@@ -300,10 +300,10 @@ internal sealed class PredictedBody : IGameBody
     }
 
     Grip IGameBody.Grip => new Grip(
-        Held: _holder != null,
-        Cart: Object.isCart,
-        ForcesDisabled: _holder != null && _holder.physGrabForcesDisabledTimer > 0f,
-        StrengthOverridden: Object.overrideGrabStrengthTimer > 0f && Object.overrideGrabStrength <= 0f);
+        held: _holder != null,
+        isCart: Object.isCart,
+        forcesDisabled: _holder != null && _holder.physGrabForcesDisabledTimer > 0f,
+        strengthToNothing: Object.overrideGrabStrengthTimer > 0f && Object.overrideGrabStrength <= 0f);
 
     LocalGates IGameBody.Gates() => new LocalGates
     {
@@ -367,14 +367,14 @@ internal sealed class PredictedBody : IGameBody
         float now = Time.time - View.receivedLocalTime;
         var target = idle
             ? View.m_NetworkPosition
-            : BlendMotion.HostPosition(View.receivedPosition, View.receivedVelocity, carried: false, now);
+            : BlendMotion.HostPosition(View.receivedPosition, View.receivedVelocity, asleep: false, now);
         var targetRotation = idle
             ? View.m_NetworkRotation
-            : BlendMotion.HostRotation(View.receivedRotation, View.receivedAngularVelocity, carried: false, now);
+            : BlendMotion.HostRotation(View.receivedRotation, View.receivedAngularVelocity, asleep: false, now);
         Vector3 targetVelocity = idle ? Vector3.zero : BlendMotion.HostMotion(
-            View.receivedVelocity, carried: false, now);
+            View.receivedVelocity, asleep: false, now);
         Vector3 targetSpin = idle ? Vector3.zero : BlendMotion.HostMotion(
-            View.receivedAngularVelocity, carried: false, now);
+            View.receivedAngularVelocity, asleep: false, now);
 
         bool settled = BlendMotion.Step(
             Rb.position, Rb.rotation, target, targetRotation, targetVelocity, targetSpin,

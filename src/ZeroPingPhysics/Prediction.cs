@@ -396,7 +396,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             if (session is null)
                 return;
 
-            // The session ends its bodies without notifying the host. Errors are reported per step
+            // The session hands its bodies back smoothly, without a snap. Errors are reported per step
             // and the session is dropped anyway.
             session.End((site, e) => ZeroPingPhysicsFeature.Instance.ReportError(site, e));
             _session = null;
@@ -554,8 +554,8 @@ namespace LobbyPatches.Features.ZeroPingPhysics
         {
             try
             {
-                // Unlike ending a whole session, a single body ended on error notifies the host.
-                body.End(notifyHost: true);
+                // Unlike ending a whole session, a single body ended on error snaps to the host.
+                body.End(snap: true);
             }
             catch (Exception e)
             {

@@ -85,7 +85,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             Try(nameof(GunShots), GunShots.EndSession, report);
 
             foreach (PredictedBody body in _bodies)
-                Try(nameof(PredictedBody.End), () => body.End(notifyHost: false), report);
+                Try(nameof(PredictedBody.End), () => body.End(snap: false), report);
 
             _bodies.Clear();
             _byObject.Clear();

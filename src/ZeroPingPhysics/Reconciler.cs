@@ -21,6 +21,9 @@ internal readonly struct Measurement
     internal readonly bool CorrectsVelocity;
     internal readonly bool SpringOverwhelmed;
 
+    /// <summary>The raw position error reaches <see cref="Reconciler.SnapDistance"/>: this copy is gone.</summary>
+    internal bool TooFar => PositionError.magnitude >= Reconciler.SnapDistance;
+
     internal Measurement(
         Vector3 positionError,
         Quaternion rotationError,
@@ -344,6 +347,82 @@ internal sealed class Reconciler
             correctsVelocity,
             _springOverwhelmed);
         return true;
+    }
+
+    /// <summary>
+    /// Walks one fixed step's share of the pending errors off, takes it off them and moves the
+    /// recorded history by the same amount, so the next <see cref="Measure"/> doesn't count it again
+    /// (<c>ZeroPingPhysics.md</c>, "Walking the error"). No step passes the host.
+    /// </summary>
+    internal Correction Step(float dt, BodyState current, bool springHeld, Vector3 hostVelocity, Vector3 hostAngularVelocity)
+    {
+        // The same share of a position, velocity or spin error closes each step: at 15/s and
+        // dt 0.02 about 26%, at 3/s about 6%.
+        var share = 1f - Mathf.Exp(-(springHeld ? HeldCorrectionRate : FreeCorrectionRate) * dt);
+
+        // The heading is the way to the host as this error was measured.
+        if (!_headingSet)
+        {
+            _heading = _positionError.normalized;
+            _headingSet = true;
+        }
+
+        // The position's share moves at 1 to 5 m/s: a 0.5 m error at 15/s and dt 0.02 moves
+        // 0.1 m (the 5 m/s cap), and one of 1 cm is closed in that step. The heading is given
+        // from the host toward us, so nothing carries the body past the host along it.
+        var positionStep = Vector3.zero;
+        var distance = _positionError.magnitude;
+        if (distance > 0f)
+        {
+            var length = Mathf.Clamp(distance * share, MinCorrectionSpeed * dt, MaxCorrectionSpeed * dt);
+            positionStep = KeepHeading(-_positionError, _positionError * (length / distance), -_heading);
+            positionStep = StepTowardHost(current.Position, positionStep, current.Position + _positionError);
+        }
+
+        // Only the rotation past the dead zones turns, at up to MaxCorrectionSpin from 30° on and
+        // proportionally below, and never more than half of it a step: 10° at dt 0.02 turns 3.6°.
+        var rotationStep = Quaternion.identity;
+        var beyond = BeyondAngularDeadZone(_rotationError, hostAngularVelocity);
+        var angle = Quaternion.Angle(Quaternion.identity, beyond);
+        var turn = 0f;
+        if (angle > 0f)
+        {
+            turn = Mathf.Min(MaxCorrectionSpin * Mathf.Min(1f, angle / RotationErrorScale) * dt, angle * CorrectionSpeedShare);
+            rotationStep = QMath.Slerp(Quaternion.identity, beyond, turn / angle);
+        }
+
+        // Velocity and spin are the holder's while the spring holds the body, unless it's
+        // overwhelmed. Otherwise each is walked off only while past its dead zone; a velocity
+        // error measured while held is judged against the host's speed: 0.4 m/s at 5 m/s.
+        var velocityStep = Vector3.zero;
+        var angularVelocityStep = Vector3.zero;
+        if (!springHeld || _springOverwhelmed)
+        {
+            var velocityDeadZone = _velocityErrorWhileHeld
+                ? Mathf.Max(VelocityDeadZone, SpeedDeadZoneFactor * hostVelocity.magnitude)
+                : VelocityDeadZone;
+            if (_velocityError.magnitude > velocityDeadZone)
+                velocityStep = _velocityError * share;
+            if (_angularVelocityError.magnitude > AngularVelocityDeadZone)
+                angularVelocityStep = _angularVelocityError * share;
+        }
+
+        // The body turns on the left (world axes), so the error left is host × inverse(step × local).
+        _positionError -= positionStep;
+        _rotationError = _rotationError * QMath.Inverse(rotationStep);
+        _velocityError -= velocityStep;
+        _angularVelocityError -= angularVelocityStep;
+        _history.Shift(positionStep, rotationStep, velocityStep, angularVelocityStep);
+
+        return new Correction(
+            positionStep.sqrMagnitude > 0f,
+            positionStep,
+            turn > 0f,
+            rotationStep,
+            velocityStep.sqrMagnitude > 0f,
+            velocityStep,
+            angularVelocityStep.sqrMagnitude > 0f,
+            angularVelocityStep);
     }
 
     /// <summary>

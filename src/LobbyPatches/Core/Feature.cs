@@ -51,7 +51,7 @@ public abstract class Feature
 	protected virtual void BindConfig(ConfigFile config) { }
 
 	internal void ApplyPatches() {
-		// One Harmony id per feature, so UnpatchSelf removes only this feature's patches.
+		// One Harmony id per feature, so UnpatchAll(id) removes only this feature's patches.
 		_harmony = new Harmony("LobbyPatches." + Name);
 		try {
 			foreach (var type in PatchTypes) {
@@ -63,7 +63,7 @@ public abstract class Feature
 			Plugin.Logger.LogError($"[{Name}] Could not patch the game, the feature stays off: {e}");
 			try {
 				// Undoes any patch types applied before the one that failed.
-				_harmony.UnpatchSelf();
+				_harmony.UnpatchAll(_harmony.Id);
 			}
 			catch (Exception cleanupError) {
 				Plugin.Logger.LogError($"[{Name}] Could not undo partial patches: {cleanupError}");

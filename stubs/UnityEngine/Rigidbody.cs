@@ -1,0 +1,81 @@
+// Stand-in for UnityEngine.Rigidbody: not simulated. It holds what is set; position and rotation
+// are its transform's; the Add* methods change the velocities as their ForceMode says.
+namespace UnityEngine
+{
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+
+    public partial class Rigidbody : Component
+    {
+        private bool _sleeping;
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
+        public Vector3 worldCenterOfMass => position + rotation * centerOfMass;
+
+        public bool IsSleeping() => _sleeping;
+        public void WakeUp() => _sleeping = false;
+        // Stand-in only: the engine would put a resting body to sleep.
+        public void Sleep() => _sleeping = true;
+
+        public void MovePosition(Vector3 position) => this.position = position;
+        public void MoveRotation(Quaternion rotation) => this.rotation = rotation;
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            linearVelocity += Change(force, mode, mass);
+            _sleeping = false;
+        }
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        // The torque is taken into the inertia tensor's frame, divided per axis, and turned back.
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            Quaternion frame = rotation * inertiaTensorRotation;
+            Vector3 local = Quaternion.Inverse(frame) * torque;
+            Vector3 inertia = mode == ForceMode.Acceleration || mode == ForceMode.VelocityChange ? Vector3.one : inertiaTensor;
+            local = new Vector3(local.x / inertia.x, local.y / inertia.y, local.z / inertia.z);
+            angularVelocity += frame * Change(local, mode, 1f);
+            _sleeping = false;
+        }
+
+        private static Vector3 Change(Vector3 amount, ForceMode mode, float mass) => mode switch
+        {
+            ForceMode.Force => amount * (Time.fixedDeltaTime / mass),
+            ForceMode.Acceleration => amount * Time.fixedDeltaTime,
+            ForceMode.Impulse => amount / mass,
+            _ => amount,
+        };
+    }
+}
