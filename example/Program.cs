@@ -7,7 +7,7 @@ using UnityEngine;
 Paths.SetRoot(Path.Combine(Directory.GetCurrentDirectory(), "run", "BepInEx"));
 
 var manager = new GameObject("BepInEx_Manager");
-Object.DontDestroyOnLoad(manager);
+UnityEngine.Object.DontDestroyOnLoad(manager);
 manager.AddComponent<LobbyPatches.Plugin>();
 
 RunManager.instance = new GameObject("RunManager").AddComponent<RunManager>();

@@ -22,7 +22,7 @@ public sealed class PluginHost
         Paths.SetRoot(Root);
         Logger.Lines.Clear();
         var manager = new GameObject("BepInEx_Manager");
-        Object.DontDestroyOnLoad(manager);
+        UnityEngine.Object.DontDestroyOnLoad(manager);
         manager.AddComponent<Plugin>();
         RunManager.instance = new GameObject("RunManager").AddComponent<RunManager>();
         EngineLoop.RunFrame();

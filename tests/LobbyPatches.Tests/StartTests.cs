@@ -20,8 +20,8 @@ public sealed class StartTests
         Assert.DoesNotContain(_host.StartLog, line => line.Contains("Could not"));
         var owners = HarmonyLib.Harmony.GetAllPatchedMethods()
             .SelectMany(method => HarmonyLib.Harmony.GetPatchInfo(method).Owners).ToHashSet();
-        Assert.Superset(owners, new[] { "ZeroPingPhysics", "Spectators", "Security", "LoadingPlayerList" }
-            .Select(name => "LobbyPatches." + name).ToHashSet());
+        Assert.Superset(new[] { "ZeroPingPhysics", "Spectators", "Security", "LoadingPlayerList" }
+            .Select(name => "LobbyPatches." + name).ToHashSet(), owners);
         Assert.Equal(
             ["ZeroPingPhysics", "Spectators", "Security", "HearPlayers", "LoadingPlayerList"],
             Plugin.Features.Select(feature => feature.Name));
