@@ -105,7 +105,7 @@ internal static class SecurityGuards
         // guarded.
         if (rpcData.ContainsKey(MethodIndexKey))
         {
-            var index = (short)rpcData[MethodIndexKey]!;
+            var index = (byte)rpcData[MethodIndexKey]!;
             var names = PhotonNetwork.PhotonServerSettings?.RpcList;
             return names != null && index >= 0 && index < names.Count ? names[index] : null;
         }

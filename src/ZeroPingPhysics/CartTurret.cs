@@ -136,6 +136,8 @@ internal sealed class CartTurret
     {
         var self = _rb.rotation;
         (target * Quaternion.Inverse(self)).ToAngleAxis(out float angle, out Vector3 axis);
+        // ToAngleAxis gives 0-360 degrees; past 180 the short way round is the other direction.
+        if (angle > 180f) angle -= 360f;
         axis.Normalize();
 
         // The angular velocity that would close the whole angle in one fixed step, minus the

@@ -730,7 +730,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
         private static void ImpactDetector_OnCollisionStay(PhysGrabObjectImpactDetector __instance, Collision collision)
         {
             // Checked outside the try because it runs on every collision stay.
-            if (!Prediction.Active)
+            if (!ZeroPingPhysicsFeature.ShouldPredict)
                 return;
 
             try

@@ -1,6 +1,7 @@
 // Stand-in for the immediate-mode GUI (UnityEngine.GUI, GUIUtility, Event, GUIStyle, GUISkin,
-// GUIContent). Drawing does nothing; what is real is the event flow EngineLoop runs (Layout, the
-// frame's mouse and key events, Repaint) and the controls' answers to those events.
+// GUIContent). Drawing only notes where each text went (GUILayout.ScreenRectOf); what is real is
+// the event flow EngineLoop runs (Layout, the frame's mouse and key events, Repaint) and the
+// controls' answers to those events.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -83,7 +84,8 @@ namespace UnityEngine
             wordWrap = other.wordWrap;
         }
 
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
+        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
+            => GUILayout.Record(content.text, position);
     }
 
     public class GUISkin
@@ -115,7 +117,7 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
 
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, string text, GUIStyle style) => GUILayout.Record(text, position);
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 

@@ -43,8 +43,11 @@ namespace UnityEngine
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
         // Stand-in only: where the control showing this text was drawn in the last frame, in screen
-        // pixels with the origin at the bottom left, as Input.mousePosition takes them.
+        // pixels with the origin at the bottom left, as Input.mousePosition takes them. GUI.Label and
+        // GUIStyle.Draw note theirs too.
         public static Rect ScreenRectOf(string text) => Placed[text];
+
+        internal static void Record(string text, Rect r) => Placed[text] = ScreenRect(r);
 
         public static void BeginArea(Rect screenRect) => Groups.Push(NewGroup(screenRect, false));
         public static void EndArea() => Groups.Pop();
