@@ -40,7 +40,7 @@ namespace LobbyPatches.Features.Security
         /// </summary>
         internal static bool Add(string userId, string name)
         {
-            // Any result other than Nothing changed what is stored, so it is saved. Only Added
+            // Any result other than None changed what is stored, so it is saved. Only Added
             // counts as a new block for the return value and the Changed event.
             BlocklistAdd result = Entries.Add(userId, name, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             if (result == BlocklistAdd.None)

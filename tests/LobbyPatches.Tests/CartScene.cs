@@ -5,10 +5,7 @@ using UnityEngine;
 
 namespace LobbyPatches.Tests;
 
-/// <summary>
-/// A room where the local client is not the host, with ZeroPingPhysics predicting: our avatar and
-/// grabber, and bodies, carts and guns as the host syncs them. Dispose leaves the room and destroys it all.
-/// </summary>
+/// <summary>A room we are in but don't host: our avatar and grabber, and bodies and carts as the host syncs them.</summary>
 internal sealed class CartScene : IDisposable
 {
     public readonly Player Host = new(1, "host"), Me = new(2, "me");
@@ -41,7 +38,7 @@ internal sealed class CartScene : IDisposable
         return go;
     }
 
-    /// <summary>Frames of one fixed step each, the network clock running with them.</summary>
+    /// <summary>Frames of one fixed step, the network clock running.</summary>
     public static void Steps(int count)
     {
         for (int i = 0; i < count; i++)
@@ -85,7 +82,6 @@ internal sealed class CartScene : IDisposable
         cart.capsuleColliders.Add(o.GetComponent<BoxCollider>());
         Made.AddRange([cart.physMaterialNormal = new(), cart.physMaterialSlippery = new(), cart.physMaterialALilSlippery = new()]);
         cart.inCart = Child(o, "in cart", new Vector3(0f, 0.5f, 0f), new Vector3(1f, 1f, 1.5f)).transform;
-        cart.inCart.GetComponent<Collider>().isTrigger = true;
         cart.cartInside.Add(Child(o, "floor", Vector3.zero, new Vector3(1f, 0.1f, 1.5f)));
         var handle = Child(o, "handle", new Vector3(0f, 1f, -1f), new Vector3(1f, 0.2f, 0.2f));
         cart.physGrabObjectGrabArea = handle.gameObject.AddComponent<PhysGrabObjectGrabArea>();
@@ -113,7 +109,7 @@ internal sealed class CartScene : IDisposable
 
     private int _stamp;
 
-    /// <summary>Our grabber takes hold of a body at a point, as the game's PhysGrabber does.</summary>
+    /// <summary>Our grabber takes hold of a body at a point.</summary>
     public void Grab(PhysGrabObject o, Vector3 point)
     {
         Grabber.physGrabPointPullerPosition = Grabber.physGrabPoint.position = point;

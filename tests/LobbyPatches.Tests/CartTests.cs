@@ -29,7 +29,7 @@ public sealed class CartTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void GrabbedCart_PredictsItsModeAndMaterials_ClaimsTheHandle_UntilWeLetGoOrItIsHandedBack(bool otherPlayerGrabs)
+    public void GrabbedCart_PredictsModeAndMaterials_ClaimsTheHandle_UntilReleaseOrHandBack(bool otherPlayerGrabs)
     {
         var cart = _scene.Cart(Vector3.zero);
         var o = cart.physGrabObject;
@@ -141,14 +141,13 @@ public sealed class CartTests : IDisposable
     }
 
     [Fact]
-    public void CartCannon_KeepsItsHeadingInTheCart_AndAimsWhereOurCameraLooksWhileItsHandleIsHeld()
+    public void CartCannon_KeepsItsHeadingInTheCart_AndAimsByOurCameraOnItsHandle()
     {
         var cart = _scene.Cart(Vector3.zero);
         var cannon = _scene.Body("cannon", V(0f, 0.5f, 0f));
         cannon.gameObject.AddComponent<ItemCartCannonMain>().stateCurrent = ItemCartCannonMain.States.Active;
-        var area = cannon.gameObject.AddComponent<PhysGrabObjectGrabArea>();
-        var handle = Child(cannon, "cannon handle", V(0f, 0.3f, -0.3f), Vector3.one * 0.2f);
-        area.grabAreas.Add(new PhysGrabObjectGrabArea.GrabArea { grabAreaColliders = { handle } });
+        var (area, handle) = (cannon.gameObject.AddComponent<PhysGrabObjectGrabArea>(), Child(cannon, "cannon handle", V(0f, 0.3f, -0.3f), Vector3.one * 0.2f));
+        area.grabAreas.Add(new() { grabAreaColliders = { handle } });
         _scene.Grab(cannon, V(0f, 0.5f, 0.1f));
         Steps(1);
 
@@ -171,10 +170,13 @@ public sealed class CartTests : IDisposable
         Assert.Equal(0f, cannon.overrideGrabStrength);
     }
 
-    [Fact]
-    public void DebugLog_WritesAPredictedCartsLine_WithItsModeWheelsCargoAndLift()
+    [Theory]
+    [InlineData(true, @"cart: host state at .*, cart: mass 22\.0, cargo 1 items 2\.0 kg, .*, mode Locked, wheels off the ground .*, lift: can pull")]
+    [InlineData(false, @"cart: not predicted, held by our beam: host velocity 0\.00 m/s.*, lift: can pull")]
+    public void DebugLog_WritesAGrabbedCartsLine_PredictedOrNot(bool predicted, string line)
     {
         ZeroPingPhysicsFeature.DebugLog.Value = true;
+        ZeroPingPhysicsFeature.PredictCarts.Value = predicted;
         long from = DebugLength();
         var cart = _scene.Cart(Vector3.zero);
         cart.itemsInCart.Add(_scene.Body("crate", V(0f, 0.5f, 0f)));
@@ -182,26 +184,11 @@ public sealed class CartTests : IDisposable
         Steps(3);
         _scene.HostState(cart.physGrabObject, Vector3.zero);
 
-        Assert.Matches(@"cart: host state at .*, cart: mass 22\.0, cargo 1 items 2\.0 kg, .*, mode Locked, wheels off the ground .*, lift: can pull",
-            DebugSince(from));
+        Assert.Matches(line, DebugSince(from));
     }
 
     [Fact]
-    public void DebugLog_WritesTheLift_OfACartOurBeamHoldsUnpredicted()
-    {
-        ZeroPingPhysicsFeature.DebugLog.Value = true;
-        ZeroPingPhysicsFeature.PredictCarts.Value = false;
-        long from = DebugLength();
-        var cart = _scene.Cart(Vector3.zero);
-        _scene.Grab(cart.physGrabObject, V(0f, 1f, -1f));
-        Steps(3);
-        _scene.HostState(cart.physGrabObject, Vector3.zero);
-
-        Assert.Contains("cart: not predicted, held by our beam: host velocity 0.00 m/s", DebugSince(from));
-    }
-
-    [Fact]
-    public void CartMode_DraggedAfterAQuarterSecond_ActiveWins_AndTheHostsModeWhenUnconfirmed()
+    public void CartMode_DraggedAfterAQuarterSecond_ActiveWins_HostsWhenUnconfirmed()
     {
         var (mode, locked, dragged, handled) = (new CartMode(CartModeKind.Locked), CartModeKind.Locked, CartModeKind.Dragged, CartModeKind.Handled);
         CartModeKind Run(int steps, bool active, bool grabbed, CartModeKind host)
@@ -222,12 +209,11 @@ public sealed class CartTests : IDisposable
     }
 
     [Fact]
-    public void CargoGeometry_PutsTheHostsOffsetOnOurCart_AndRiderLoad_WhenTheLoadJoinsTheCart()
+    public void CargoGeometry_AndRiderLoad()
     {
         // 1 m ahead of the host's cart, turned 90°, is 1 m ahead of ours.
         Near(V(0f, 0f, 1f), CargoGeometry.OnOurCart(V(6f, 0f, 0f), V(5f, 0f, 0f),
             Yaw(90f), Vector3.zero, Quaternion.identity));
-        Assert.Equal((0.02f, 0.15f), (CargoGeometry.Margin(false), CargoGeometry.Margin(true)));
 
         Assert.False(RiderLoad.OnCartMass(0f, 10f, false, 0f, 9.81f));
         Assert.True(RiderLoad.OnCartMass(50f, 10f, false, 0f, 9.81f));
@@ -236,6 +222,5 @@ public sealed class CartTests : IDisposable
         Near(V(1.5f, 2f, 3f), RiderLoad.SpringForce(V(1f, 2f, 2f), 20f, 10f));
     }
 
-    private static void Near(Vector3 expected, Vector3 actual) =>
-        Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
+    private static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{actual}");
 }

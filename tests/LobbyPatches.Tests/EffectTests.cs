@@ -5,7 +5,7 @@ using static LobbyPatches.Tests.CartScene;
 
 namespace LobbyPatches.Tests;
 
-/// <summary>Orb and drone effects on what we predict, and held items' own pose code run here.</summary>
+/// <summary>Orb and drone effects on what we predict; held items' pose code.</summary>
 [Collection("Plugin")]
 public sealed class EffectTests : IDisposable
 {
@@ -35,19 +35,20 @@ public sealed class EffectTests : IDisposable
         _scene.Grab(prop, Vector3.zero);
         var source = _scene.Body("effect", V(1f, 0f, 0f));
         source.rb.linearVelocity = V(0f, 0f, 3f);
-        var orb = source.gameObject.AddComponent<ItemOrb>();
+        var go = source.gameObject;
+        var orb = go.AddComponent<ItemOrb>();
         orb.itemActive = true;
         orb.objectAffected.Add(prop);
-        var drone = source.gameObject.AddComponent<ItemDrone>();
+        var drone = go.AddComponent<ItemDrone>();
         (drone.physGrabObject, drone.itemActivated, drone.magnetActive, drone.magnetTargetPhysGrabObject) =
             (effect == "drone" ? prop : source, true, true, prop);
         switch (effect)
         {
-            case "orb zero gravity": (source.gameObject.AddComponent<ItemOrbZeroGravity>().itemOrb) = orb; break;
-            case "orb feather": (source.gameObject.AddComponent<ItemOrbFeather>().itemOrb) = orb; break;
-            case "orb magnet": var magnet = source.gameObject.AddComponent<ItemOrbMagnet>(); (magnet.itemOrb, magnet.physGrabObject) = (orb, source); break;
-            case "drone zero gravity": (source.gameObject.AddComponent<ItemDroneZeroGravity>().itemDrone) = drone; break;
-            case "drone feather": (source.gameObject.AddComponent<ItemDroneFeather>().itemDrone) = drone; break;
+            case "orb zero gravity": (go.AddComponent<ItemOrbZeroGravity>().itemOrb) = orb; break;
+            case "orb feather": (go.AddComponent<ItemOrbFeather>().itemOrb) = orb; break;
+            case "orb magnet": var magnet = go.AddComponent<ItemOrbMagnet>(); (magnet.itemOrb, magnet.physGrabObject) = (orb, source); break;
+            case "drone zero gravity": (go.AddComponent<ItemDroneZeroGravity>().itemDrone) = drone; break;
+            case "drone feather": (go.AddComponent<ItemDroneFeather>().itemDrone) = drone; break;
         }
 
         Steps(1);
@@ -76,7 +77,7 @@ public sealed class EffectTests : IDisposable
     }
 
     [Fact]
-    public void HoldSteering_CapsTheTurnAt40Degrees_HandsItBackAt20PerSecond_AndTheOffsetAtHalfAMetre()
+    public void HoldSteering_CapsTurnAt40Degrees_LeaksIt20PerSecond_OffsetAtHalfAMetre()
     {
         var steering = new HoldSteering();
         Assert.True(steering.TurnWith(Quaternion.identity, Yaw(30f), out _));

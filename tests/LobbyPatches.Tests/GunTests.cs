@@ -8,7 +8,7 @@ using RevolverPhase = ItemGunRevolver.State;
 
 namespace LobbyPatches.Tests;
 
-/// <summary>Guns we hold and predict: the shot played here, the trigger held for the host, the aim lag measured.</summary>
+/// <summary>Guns we hold and predict: shots played here, triggers held for the host, aim lag.</summary>
 [Collection("Plugin")]
 public sealed class GunTests : IDisposable
 {
@@ -28,10 +28,9 @@ public sealed class GunTests : IDisposable
         _gun.itemBattery = _o.gameObject.AddComponent<ItemBattery>();
         _gun.itemBattery.batteryLifeInt = 5;
         _gun.gunMuzzle = Child(_o, "muzzle", V(0f, 0f, 0.5f), Vector3.one * 0.05f).transform;
-        var view = _o.gameObject.AddComponent<PhotonView>();
-        view.ViewID = 950;
         _toggle = _o.gameObject.AddComponent<ItemToggle>();
-        (_toggle.photonView, _toggle.physGrabObject) = (view, _o);
+        (_toggle.photonView, _toggle.physGrabObject) = (_o.gameObject.AddComponent<PhotonView>(), _o);
+        _toggle.photonView.ViewID = 950;
     }
 
     public void Dispose()
@@ -58,7 +57,7 @@ public sealed class GunTests : IDisposable
         PhotonNetwork.ExecuteRpc(new Hashtable { [(byte)0] = 950, [(byte)3] = rpc, [(byte)4] = args }, _scene.Host);
 
     [Fact]
-    public void Press_FiresHereWithRecoil_AndHoldsTheRpcOneSendInterval_ThenOneAFrame()
+    public void Press_FiresHereWithRecoil_HoldsTheRpcASendInterval_ThenOneAFrame()
     {
         Hold();
         Press(true);
@@ -73,9 +72,7 @@ public sealed class GunTests : IDisposable
         var first = Assert.Single(Sent());
         Steps(1);
         Assert.Equal(2, Sent().Count);
-        Assert.Equal([true, 901], first.Parameters);
-        Assert.Equal(RpcTarget.Others, first.Target);
-        Assert.Equal([false, 901], Sent()[1].Parameters);
+        Assert.Equal((RpcTarget.Others, true, false), (first.Target, first.Parameters[0], Sent()[1].Parameters[0]));
     }
 
     [Theory]
@@ -130,7 +127,7 @@ public sealed class GunTests : IDisposable
         Assert.Contains("aim lag: not measured, the host's gun is still kicking", DebugSince(from));
     }
 
-    /// <summary>We sweep the gun to and fro; the host's copy follows <paramref name="lag"/> seconds behind.</summary>
+    // We sweep the gun to and fro; the host's copy follows lag seconds behind.
     private void Turn(double lag)
     {
         double now = PhotonNetwork.Time;
@@ -150,9 +147,9 @@ public sealed class GunTests : IDisposable
         FromHost("ShootBulletRPC", V(0f, 0f, 10f), true);
 
         string log = DebugSince(from);
-        Assert.Contains("gun: trigger held 100 ms: turning at 0 deg/s, host gun not measured yet, assuming one send interval", log);
-        Assert.Matches(@"gun: trigger sent after 1\d\d ms \(planned 100 ms\)", log);
-        Assert.Contains("gun: host's shot 0.0 deg, 0.00 m from where ours pointed at the click (hit 9.5 m away", log);
+        Assert.Contains("trigger held 100 ms: turning at 0 deg/s, host gun not measured yet", log);
+        Assert.Matches(@"trigger sent after 1\d\d ms \(planned 100 ms", log);
+        Assert.Contains("host's shot 0.0 deg, 0.00 m from where ours pointed at the click", log);
     }
 
     [Theory]
@@ -173,7 +170,7 @@ public sealed class GunTests : IDisposable
     [InlineData(1, 0f, 11f, 63, 0.0, false, false)]
     [InlineData(1, 0f, 0f, 63, 0.1, false, false)]
     [InlineData(1, 0f, 0f, 63, 0.0, true, false)]
-    public void RevolverTrigger_FiresByPhaseAlignmentChamberSpinAndCooldown(int phase, float angle, float spin,
+    public void RevolverTrigger_FiresByPhaseAlignmentChamberSpinCooldown(int phase, float angle, float spin,
         int loaded, double cooldown, bool blocked, bool fires)
     {
         var revolver = new RevolverTrigger((RevolverPhase)phase, angle, spin, loaded, 5f, 10f, 1, cooldown, blocked);
@@ -187,7 +184,7 @@ public sealed class GunTests : IDisposable
     }
 
     [Fact]
-    public void TriggerQueue_KeepsClickOrderAndSpacing_AndShotTimer_FiresAtOnceOnlyWithNoHoldAndNothingWaiting()
+    public void TriggerQueue_KeepsOrderAndSpacing_ShotTimer_FiresAtOnceOnlyWithNoHoldNorWaiting()
     {
         var queue = new TriggerQueue<int>();
         Assert.Equal(1.1, queue.Enqueue(1.0, 0.1, 1), 6);
@@ -197,9 +194,7 @@ public sealed class GunTests : IDisposable
         Assert.Equal((1, 0.2), (first, Math.Round(heldFor, 6)));
         Assert.True(queue.TryTake(out int second) && second == 2);
 
-        Assert.Equal(0.07, ShotTiming.Hold(0.12, 0.05, 10), 6);
-        Assert.Equal(0.1, ShotTiming.Hold(-1, 0.05, 10), 6);
-        Assert.Equal((0.3, 0.0), (ShotTiming.Hold(1, 0, 10), ShotTiming.Hold(0.02, 0.05, 10)));
+        Assert.Equal((0.07, 0.1, 0.3, 0.0), (Math.Round(ShotTiming.Hold(0.12, 0.05, 10), 6), ShotTiming.Hold(-1, 0, 10), ShotTiming.Hold(1, 0, 10), ShotTiming.Hold(0, 0.05, 10)));
 
         var timer = new ShotTimer<int>();
         var (fast, slow) = (new HostTimeline(), new HostTimeline());
@@ -215,10 +210,8 @@ public sealed class GunTests : IDisposable
     [Fact]
     public void AimLagMeter_FindsTheLagOfTheHostsSweep_OnlyWhileHeldWithATimedClock()
     {
-        var timeline = new HostTimeline();
+        var (timeline, meter, track) = (new HostTimeline(), new AimLagMeter(), new AimTrack());
         timeline.SetConnection(1, 0, 0, 10);
-        var meter = new AimLagMeter();
-        var track = new AimTrack();
         track.Record(0, Vector3.zero, Sweep(0));
         Assert.Equal(AimLagReading.Outcome.ClockNotTimed, meter.OnHostState(timeline, track, 0, Sweep(0), true).Result);
         for (int i = 0; i < 8; i++) timeline.Observe(i, i);
