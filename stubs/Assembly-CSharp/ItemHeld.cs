@@ -1,5 +1,5 @@
 // Stand-in for the game's held-item parts: ItemToggle (an item's on/off switch, sent to the others
-// by RPC), ItemEquippable and ItemMelee (a weapon the host turns while it is held).
+// by RPC), ItemEquippable and ItemMelee (a weapon the host turns while it is held, telling the others).
 using Photon.Pun;
 using UnityEngine;
 
@@ -29,6 +29,7 @@ public partial class ItemEquippable : MonoBehaviour
 
 public partial class ItemMelee : MonoBehaviour
 {
+    public PhotonView photonView;
     public bool turnWeapon;
     public bool usesForceRotation;
     // Degrees about the weapon's up axis.
@@ -40,8 +41,9 @@ public partial class ItemMelee : MonoBehaviour
     {
         if (SemiFunc.IsMasterClientOrSingleplayer() && turnWeapon)
         {
-            // The host turns the weapon to its current angle.
+            // The host turns the weapon to its current angle and tells the others.
             currentYRotation = Quaternion.Euler(0f, currentTurnAngle, 0f);
+            if (SemiFunc.IsMultiplayer() && photonView) photonView.RPC("TurnWeaponRPC", RpcTarget.Others, currentTurnAngle);
         }
     }
 }

@@ -1,4 +1,5 @@
 using LobbyPatches.Features.ZeroPingPhysics;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
 using static LobbyPatches.Tests.CartScene;
@@ -59,16 +60,18 @@ public sealed class EffectTests : IDisposable
     }
 
     [Fact]
-    public void HeldMelee_RunsItsHostCodeHere_AndTurnsWithTheHostsRotationCorrection()
+    public void HeldMelee_RunsItsHostCodeHere_WithoutItsRpcs_AndTurnsWithTheHostsRotationCorrection()
     {
         var weapon = _scene.Body("melee", Vector3.zero);
         var melee = weapon.gameObject.AddComponent<ItemMelee>();
+        melee.photonView = weapon.gameObject.AddComponent<PhotonView>();
         (melee.turnWeapon, melee.usesForceRotation, melee.currentTurnAngle) = (true, true, 30f);
         _scene.Grabber.cameraRelativeGrabbedForward = V(0f, 0f, 1f);
         _scene.Grab(weapon, Vector3.zero);
         _scene.Confirm(weapon);
         Steps(10);
         Assert.Equal(30f, melee.currentYRotation.eulerAngles.y, 2);
+        Assert.DoesNotContain(PhotonNetwork.SentRpcs, rpc => rpc.MethodName == "TurnWeaponRPC"); // the host's own send is held back
 
         _scene.HostState(weapon, Vector3.zero, Yaw(30f));
         Steps(1);
