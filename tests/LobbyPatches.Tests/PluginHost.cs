@@ -12,7 +12,7 @@ namespace LobbyPatches.Tests;
 /// Starts the plugin once per test run, the way the example does: BepInEx adds the Plugin component,
 /// the game has its RunManager, and the engine runs frames.
 /// </summary>
-public sealed class PluginHost
+public sealed class PluginHost : IDisposable
 {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "LobbyPatches.Tests." + Guid.NewGuid().ToString("N"));
     public readonly List<string> StartLog;
@@ -37,6 +37,8 @@ public sealed class PluginHost
         for (int button = 0; button < 3; button++) Input.ReleaseMouse(button);
         Logger.Lines.Clear();
     }
+
+    public void Dispose() => Directory.Delete(Root, recursive: true);
 
     public static void Frames(int count = 1)
     {
