@@ -18,5 +18,4 @@ public partial class EventData
 {
     public byte Code;
     public int Sender;
-    public object CustomData;
 }

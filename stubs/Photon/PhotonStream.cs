@@ -16,7 +16,6 @@ public partial class PhotonStream
     }
 
     public bool IsWriting { get; }
-    public bool IsReading => !IsWriting;
     public void SendNext(object obj) => data.Enqueue(obj);
     public object ReceiveNext() => data.Dequeue();
     public object[] ToArray() => data.ToArray();

@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public bool IsSleeping() => _sleeping;
         public void WakeUp() => _sleeping = false;
-        // Stand-in only: the engine would put a resting body to sleep.
-        public void Sleep() => _sleeping = true;
 
         public void MovePosition(Vector3 position) => this.position = position;
         public void MoveRotation(Quaternion rotation) => this.rotation = rotation;
