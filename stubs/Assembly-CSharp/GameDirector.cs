@@ -1,4 +1,5 @@
 // Stand-in for the game's run-wide managers: GameDirector, GameManager, RunManager, MetaManager.
+// The director counts its hold timer down each frame.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,6 +12,11 @@ public partial class GameDirector : MonoBehaviour
     public float disableEscMenuTimer;
 
     public void SetDisableEscMenu(float _time) => disableEscMenuTimer = _time;
+
+    private void Update()
+    {
+        if (disableEscMenuTimer > 0f) disableEscMenuTimer -= Time.deltaTime;
+    }
 }
 
 public partial class GameManager : MonoBehaviour
@@ -22,6 +28,8 @@ public partial class GameManager : MonoBehaviour
     public static bool Multiplayer() => Photon.Pun.PhotonNetwork.InRoom;
 
     public float PlayerMicrophoneSettingGet(string _name) => playerMicrophoneSettings.TryGetValue(_name, out float gain) ? gain : 0.5f;
+
+    public void PlayerMicrophoneSettingSet(string _name, float _value) => playerMicrophoneSettings[_name] = _value;
 }
 
 public partial class RunManager : MonoBehaviour

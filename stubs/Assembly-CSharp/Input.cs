@@ -1,4 +1,5 @@
-// Stand-in for the game's input classes: InputKey, InputModes and InputManager.
+// Stand-in for the game's input classes: InputKey, InputModes and InputManager, which counts its
+// hold on the controls down each frame.
 using System.Collections.Generic;
 
 public enum InputKey { Back }
@@ -18,5 +19,10 @@ public partial class InputManager : UnityEngine.MonoBehaviour
     {
         disableControlsTimer = _time;
         disableControlsExcept = _exceptKeys;
+    }
+
+    private void Update()
+    {
+        if (disableControlsTimer > 0f) disableControlsTimer -= UnityEngine.Time.deltaTime;
     }
 }

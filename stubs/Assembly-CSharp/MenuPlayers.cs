@@ -1,4 +1,5 @@
 // Stand-in for the game's per-player menu rows: sliders, listed players, heads and the kick button.
+// A mic gain slider the player moves stores that player's mic setting; SetSlider only shows a value.
 using Photon.Realtime;
 using TMPro;
 using UnityEngine;
@@ -16,17 +17,24 @@ public partial class MenuSliderPlayerMicGain : MonoBehaviour
     public Player playerPhoton;
     public MenuSlider menuSlider;
     public bool fetched;
+    // The value last shown or stored; the slider at another value has been moved by the player.
+    public float shownValue;
 
     public void SetSlider(float _value)
     {
-        if (menuSlider) menuSlider.currentValue = _value;
+        if (menuSlider) menuSlider.currentValue = shownValue = _value;
     }
 
-    // Finds the row's avatar from its Photon player until one is found.
+    // Finds the row's avatar from its Photon player until one is found, and stores a moved
+    // slider's value as the player's mic setting, by Steam id.
     public void Update()
     {
         if (!playerAvatar && playerPhoton != null) playerAvatar = SemiFunc.PlayerAvatarGetFromPhotonPlayer(playerPhoton);
         fetched = playerAvatar;
+        if (!menuSlider || menuSlider.currentValue == shownValue) return;
+        shownValue = menuSlider.currentValue;
+        string steamId = playerAvatar ? playerAvatar.steamID : playerPhoton?.UserId;
+        if (GameManager.instance && !string.IsNullOrEmpty(steamId)) GameManager.instance.PlayerMicrophoneSettingSet(steamId, shownValue);
     }
 }
 

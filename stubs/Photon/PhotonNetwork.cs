@@ -55,12 +55,18 @@ public static partial class PhotonNetwork
     // rpcData as Photon sends it: view id under key 0 (int), send time under key 2 (int ms, else now),
     // method name under key 3 or its index in PhotonServerSettings.RpcList under key 5 (byte), parameters under key 4.
     // Invokes the method on every component of the view's object that has one; a trailing PhotonMessageInfo is filled in.
+    // An index that isn't in the list is dropped, as Photon does.
     public static void ExecuteRpc(Hashtable rpcData, Player sender)
     {
         if (rpcData == null || rpcData[(byte)0] is not int viewId) return;
         PhotonView view = GetPhotonView(viewId);
         if (!view) return;
-        string name = rpcData.ContainsKey((byte)5) ? PhotonServerSettings.RpcList[(byte)rpcData[(byte)5]] : rpcData[(byte)3] as string;
+        string name = rpcData[(byte)3] as string;
+        if (rpcData[(byte)5] is byte index)
+        {
+            if (index >= PhotonServerSettings.RpcList.Count) return;
+            name = PhotonServerSettings.RpcList[index];
+        }
         object[] args = rpcData[(byte)4] as object[] ?? Array.Empty<object>();
         int sent = rpcData[(byte)2] is int stamp ? stamp : (int)(long)(Time * 1000);
         var info = new PhotonMessageInfo(sender, sent, view);

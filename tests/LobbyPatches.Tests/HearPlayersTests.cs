@@ -34,7 +34,7 @@ public sealed class HearPlayersTests : IDisposable
         Assert.Equal(gain, chat.voiceGain, 4);
         Assert.Equal(gain, chat.lowPassLogic.Volume, 4);
         Assert.Equal(gain, chat.lowPassLogicTTS.Volume, 4);
-        if (!player.IsLocal) Assert.Equal(slider, _scene.Sliders[player].currentValue, 4);
+        if (!player.IsLocal) Assert.Equal(slider, _scene.SliderOf(player).currentValue, 4);
     }
 
     [Fact]
@@ -72,7 +72,7 @@ public sealed class HearPlayersTests : IDisposable
     {
         Hear(_scene.Bob);
         _scene.Esc.ButtonEventContinue();
-        PluginHost.Frames();
+        PluginHost.Frames(2);
         Assert.True(MenuScene.Shows("Hearing selected players"));
         Assert.False(MenuScene.Shows("Hear all players"));
 
@@ -112,11 +112,11 @@ public sealed class HearPlayersTests : IDisposable
     {
         Hear(_scene.Bob);
         PluginHost.Frames();
-        _scene.Sliders[_scene.Carol].currentValue = 0.7f;
+        _scene.SliderOf(_scene.Carol).currentValue = 0.7f;
         PluginHost.Frames(2);
 
         Assert.Contains(Logger.Lines, line => line.Contains("[HearPlayers] Hearing Carol (carol-id): volume turned up."));
-        Assert.Equal(0.7f, _scene.Sliders[_scene.Carol].currentValue);
-        Assert.Equal(0.6f, _scene.Chats[_scene.Carol].voiceGain, 4);
+        Assert.Equal(0.7f, _scene.SliderOf(_scene.Carol).currentValue);
+        Assert.Equal(0.7f, _scene.Chats[_scene.Carol].voiceGain, 4);
     }
 }

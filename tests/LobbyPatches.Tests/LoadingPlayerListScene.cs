@@ -51,6 +51,7 @@ internal sealed class LoadingPlayerListScene : IDisposable
     }
 
     public MenuPage Page => Menu.currentMenuPage;
+    public bool PageClosing => Page.currentPageState == MenuPage.PageState.Closing;
     public Canvas CursorCanvas => MenuCursor.instance.GetComponent<Canvas>();
     public MenuSliderPlayerMicGain Row => MenuPageEsc.instance.GetComponentInChildren<MenuSliderPlayerMicGain>(true);
 

@@ -89,16 +89,25 @@ public sealed class LoadingPlayerListTests : IDisposable
         _scene.Director.currentState = GameDirector.gameState.Main;
         PluginHost.Frames();
         Assert.Equal(1, Logged(Closed));
-        Assert.Null(_scene.Page);
+        Assert.True(_scene.PageClosing);
         Assert.Null(_scene.CursorCanvas);
+        PluginHost.Frames();
+        Assert.Null(_scene.Page);
 
         _scene.Director.currentState = GameDirector.gameState.Load;
         PluginHost.Frames();
         Assert.Equal(2, Logged(Opened));
         // Closed by the player, it stays closed for the rest of this load.
         _scene.Menu.PageCloseAll();
-        PluginHost.Frames();
+        PluginHost.Frames(2);
         Assert.Equal(2, Logged(Opened));
+        // A list the player is closing as loading ends is left to close.
+        _scene.Menu.PageOpen(MenuPageIndex.Esc);
+        PluginHost.Frames();
+        _scene.Menu.PageCloseAll();
+        _scene.Director.currentState = GameDirector.gameState.Main;
+        PluginHost.Frames();
+        Assert.Equal(1, Logged(Closed));
     }
 
     [Fact]
@@ -119,6 +128,7 @@ public sealed class LoadingPlayerListTests : IDisposable
 
         Click("Hide players");
         Assert.Null(_scene.Page);
+        Assert.False(Shows("Hide players"));
         Assert.Equal(1, Logged("Hid the player list with the button."));
 
         var window = new object();
@@ -188,7 +198,7 @@ public sealed class LoadingPlayerListTests : IDisposable
         PluginHost.Frames();
         LoadingPlayerListFeature.Instance.Enabled.Value = false;
         Assert.Equal(1, Logged(Closed));
-        Assert.Null(_scene.Page);
+        Assert.True(_scene.PageClosing);
         Assert.Null(_scene.CursorCanvas);
         Assert.Equal(LoadingPlayerListScene.GamePrompt, StuckText);
 
@@ -200,7 +210,7 @@ public sealed class LoadingPlayerListTests : IDisposable
         Assert.True(_scene.Network.leftRoom);
         Assert.Same(_scene.OtherAvatar, _scene.Row.playerAvatar);
         MenuPageEsc.instance.ButtonEventContinue();
-        Assert.Null(_scene.Page);
+        Assert.True(_scene.PageClosing);
     }
 
     [Fact]
@@ -213,6 +223,8 @@ public sealed class LoadingPlayerListTests : IDisposable
         Assert.Equal(0, Logged(Opened));
 
         _scene.Menu.PageCloseAll();
+        PluginHost.Frames();
+        Assert.Equal(0, Logged(Opened));
         PluginHost.Frames();
         Assert.Equal(1, Logged(Opened));
     }
@@ -240,6 +252,6 @@ public sealed class LoadingPlayerListTests : IDisposable
         Assert.True(_scene.Child("Panel"));
 
         MenuPageEsc.instance.ButtonEventContinue();
-        Assert.Null(_scene.Page);
+        Assert.True(_scene.PageClosing);
     }
 }

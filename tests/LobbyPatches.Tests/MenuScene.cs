@@ -2,15 +2,16 @@ using LobbyPatches.Features.HearPlayers;
 using LobbyPatches.Features.Menus;
 using Photon.Pun;
 using Photon.Realtime;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace LobbyPatches.Tests;
 
 /// <summary>
-/// A room with Me, Bob and Carol and the escape menu open on its player list: a mic-gain row per
-/// other player (names at x 400, 100 apart), avatars with voice chats, and the game's input, cursor
-/// and settings managers. UI units are screen pixels (screenUIHeight 1080). Dispose takes it all away.
+/// A room with Me, Bob and Carol and the escape menu open on its player list, avatars with voice
+/// chats, and the game's director, input, cursor and settings managers. UI units are screen pixels
+/// (screenUIHeight 1080). Dispose takes it all away.
 /// </summary>
 internal sealed class MenuScene : IDisposable
 {
@@ -20,7 +21,6 @@ internal sealed class MenuScene : IDisposable
     public readonly CursorManager CursorLock;
     public readonly MenuCursor GameCursor;
     public readonly Dictionary<Player, PlayerVoiceChat> Chats = new();
-    public readonly Dictionary<Player, MenuSlider> Sliders = new();
     private readonly List<GameObject> _objects = new();
 
     public MenuScene()
@@ -37,34 +37,32 @@ internal sealed class MenuScene : IDisposable
         MenuCursor.instance = GameCursor = Add<MenuCursor>("Cursor");
         GameCursor.gameObject.AddComponent<RawImage>().texture = new Texture2D(1, 1);
         GameManager.instance = Add<GameManager>("GameManager");
+        GameDirector.instance = Add<GameDirector>("GameDirector");
         foreach (Player player in new[] { Me, Bob, Carol }) AddPlayer(player);
         OpenEsc();
     }
 
     public MenuPageEsc Esc => MenuPageEsc.instance;
 
-    /// <summary>The game opens the escape menu; its rows are laid out and find their avatars.</summary>
-    public void OpenEsc()
-    {
-        Menu.PageOpen(MenuPageIndex.Esc);
-        foreach (MenuSliderPlayerMicGain slider in Esc.GetComponentsInChildren<MenuSliderPlayerMicGain>(true))
-        {
-            slider.playerAvatar = Chats[slider.playerPhoton].playerAvatar;
-            slider.menuSlider.currentValue = GameManager.instance.PlayerMicrophoneSettingGet(slider.playerPhoton.UserId);
-            Sliders[slider.playerPhoton] = slider.menuSlider;
-            RectTransform rect = slider.menuSlider.elementNameText.rectTransform;
-            rect.sizeDelta = new Vector2(200f, 40f);
-            rect.position = NameOf(slider.playerPhoton);
-        }
-    }
+    public void OpenEsc() => Menu.PageOpen(MenuPageIndex.Esc);
 
-    /// <summary>The centre of the player's name in the list, in screen pixels.</summary>
-    public static Vector2 NameOf(Player player) => new(400f, 800f - 100f * player.ActorNumber);
+    public MenuSlider SliderOf(Player player) => Esc.playerMicGainSliders.Values.Single(row => row.playerPhoton == player).menuSlider;
+
+    /// <summary>The centre of the player's name on the escape menu's list, else the lobby's, in screen pixels.</summary>
+    public static Vector2 NameOf(Player player)
+    {
+        IEnumerable<TMP_Text> esc = UnityEngine.Object.FindObjectsByType<MenuSliderPlayerMicGain>(FindObjectsSortMode.None)
+            .Where(row => row.playerPhoton == player).Select(row => (TMP_Text)row.menuSlider.elementNameText);
+        IEnumerable<TMP_Text> lobby = UnityEngine.Object.FindObjectsByType<MenuPlayerListed>(FindObjectsSortMode.None)
+            .Where(row => row.playerPhoton == player).Select(row => (TMP_Text)row.playerName);
+        return (Vector2)esc.Concat(lobby).First().rectTransform.position * (Screen.height / MenuManager.instance.screenUIHeight);
+    }
 
     private void AddPlayer(Player player)
     {
         GameManager.instance.playerMicrophoneSettings[player.UserId] = 0.2f * player.ActorNumber;
         var avatar = Add<PlayerAvatar>("Avatar " + player.NickName);
+        GameDirector.instance.PlayerList.Add(avatar);
         avatar.steamID = player.UserId;
         avatar.isLocal = player.IsLocal;
         avatar.photonView = avatar.gameObject.AddComponent<PhotonView>();
@@ -111,9 +109,12 @@ internal sealed class MenuScene : IDisposable
         PlayerContextMenu.Close();
         HearList.Clear();
         if (Esc) UnityEngine.Object.Destroy(Esc.gameObject);
+        if (MenuPageLobby.instance) UnityEngine.Object.Destroy(MenuPageLobby.instance.gameObject);
         foreach (GameObject go in _objects) UnityEngine.Object.Destroy(go);
         MenuManager.instance = null;
         MenuPageEsc.instance = null;
+        MenuPageLobby.instance = null;
+        GameDirector.instance = null;
         InputManager.instance = null;
         CursorManager.instance = null;
         MenuCursor.instance = null;

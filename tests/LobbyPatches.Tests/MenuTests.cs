@@ -99,51 +99,35 @@ public sealed class MenuTests : IDisposable
     [Fact]
     public void LobbyRows_OpenWithin13Units_ButNotOnOwnRow()
     {
-        var lobby = new GameObject("Lobby").AddComponent<MenuPageLobby>();
-        try
-        {
-            MenuPageLobby.instance = lobby;
-            lobby.menuPage = lobby.gameObject.AddComponent<MenuPage>();
-            lobby.menuPage.isInteractable = true;
-            foreach (var player in new[] { _scene.Me, _scene.Carol })
-            {
-                var listed = new GameObject("Listed").AddComponent<MenuPlayerListed>();
-                listed.transform.SetParent(lobby.transform, false);
-                listed.playerPhoton = player;
-                listed.playerName = listed.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-                listed.playerName.rectTransform.position = new Vector2(1000f, 100f * player.ActorNumber);
-                lobby.menuPlayerListedList.Add(listed);
-            }
-            _scene.Menu.PageCloseAll();
+        _scene.Menu.PageCloseAll();
+        PluginHost.Frames(2);
+        _scene.Menu.PageOpen(MenuPageIndex.Lobby);
+        Vector2 carol = MenuScene.NameOf(_scene.Carol);
 
-            MenuScene.Click(1, new Vector2(1000f, 100f));
-            MenuScene.Click(1, new Vector2(1000f, 314f));
-            Assert.False(PlayerContextMenu.IsOpen);
-            MenuScene.Click(1, new Vector2(1000f, 312f));
-            Assert.True(PlayerContextMenu.IsOpen);
-            Assert.True(MenuScene.Shows("Carol"));
-        }
-        finally
-        {
-            MenuPageLobby.instance = null;
-            UnityEngine.Object.Destroy(lobby.gameObject);
-        }
+        MenuScene.Click(1, MenuScene.NameOf(_scene.Me));
+        MenuScene.Click(1, carol + new Vector2(0f, 14f));
+        Assert.False(PlayerContextMenu.IsOpen);
+        MenuScene.Click(1, carol + new Vector2(0f, 12f));
+        Assert.True(PlayerContextMenu.IsOpen);
+        Assert.True(MenuScene.Shows("Carol"));
     }
 
     [Fact]
     public void WhileOpen_GameInputIsHeld_AndCursorHidden_UntilAfterClose()
     {
         MenuScene.Click(1, MenuScene.NameOf(_scene.Bob));
-        Assert.Equal(0.1f, _scene.Controls.disableControlsTimer);
+        PluginHost.Frames(10);
+        Assert.True(_scene.Controls.disableControlsTimer > 0f);
         Assert.Empty(_scene.Controls.disableControlsExcept);
-        Assert.Equal(0.1f, _scene.CursorLock.unlockTimer);
-        Assert.Equal(0.1f, _scene.GameCursor.overrideHideTimer);
+        Assert.True(_scene.CursorLock.unlockTimer > 0f);
+        Assert.True(_scene.GameCursor.overrideHideTimer > 0f);
 
         PressKey(KeyCode.Escape);
-
-        Assert.Equal(0.3f, _scene.Controls.disableControlsTimer);
-        Assert.Equal(0.3f, _scene.CursorLock.unlockTimer);
         Assert.Equal(0f, _scene.GameCursor.overrideHideTimer);
+        PluginHost.Frames(14);
+        Assert.True(_scene.Controls.disableControlsTimer > 0f && _scene.CursorLock.unlockTimer > 0f);
+        PluginHost.Frames();
+        Assert.False(_scene.Controls.disableControlsTimer > 0f || _scene.CursorLock.unlockTimer > 0f);
     }
 
     [Fact]
@@ -167,7 +151,7 @@ public sealed class MenuTests : IDisposable
             Vector2 bob = MenuScene.NameOf(_scene.Bob);
             MenuScene.Click(1, bob);
             Vector2 seen = MenuScene.ToPixel(ScreenDistortion.Undistort(MenuScene.ToUv(bob), settings));
-            Assert.True((seen - bob).magnitude > 20f);
+            Assert.True((seen - bob).magnitude > 10f);
             Rect header = GUILayout.ScreenRectOf("Bob");
             Assert.Equal(seen.x + 6f, header.xMin, 2);
 

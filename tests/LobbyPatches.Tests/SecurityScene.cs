@@ -5,7 +5,6 @@ using LobbyPatches.Features.Menus;
 using LobbyPatches.Features.Security;
 using Photon.Pun;
 using Photon.Realtime;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Sec = LobbyPatches.Features.Security.SecurityFeature;
@@ -13,9 +12,8 @@ using Sec = LobbyPatches.Features.Security.SecurityFeature;
 namespace LobbyPatches.Tests;
 
 /// <summary>
-/// A room with Me (host), Bob and Carol; the escape menu's and the lobby's player lists open, each
-/// with a name and a Steam icon per other player (escape-menu names at x 400, 100 apart); the game's
-/// input, cursor and network managers. Dispose puts back the Security settings, the blocklist file
+/// A room with Me (host), Bob and Carol; the lobby's player list open, and the escape menu's over
+/// it; the game's input, cursor and network managers. Dispose puts back the Security settings, the blocklist file
 /// and menu state, and takes the rest away.
 /// </summary>
 internal sealed class SecurityScene : IDisposable
@@ -43,37 +41,18 @@ internal sealed class SecurityScene : IDisposable
         InputManager.instance = Controls = Add<InputManager>("Input");
         CursorManager.instance = Add<CursorManager>("Cursor");
         NetworkManager.instance = Network = Add<NetworkManager>("Network");
-        // The pages come before the room, so a page that fills itself from the room finds nobody.
-        var escPage = Add<MenuPage>("Esc");
-        escPage.isInteractable = true;
-        var esc = MenuPageEsc.instance = escPage.gameObject.AddComponent<MenuPageEsc>();
-        esc.menuPage = escPage;
-        var lobbyPage = Add<MenuPage>("Lobby");
-        lobbyPage.isInteractable = true;
-        var lobby = MenuPageLobby.instance = lobbyPage.gameObject.AddComponent<MenuPageLobby>();
-        lobby.menuPage = lobbyPage;
         PhotonNetwork.EnterRoom("room", Me);
-        foreach (Player player in new[] { Bob, Carol })
-        {
-            PhotonNetwork.AddPlayer(player);
-            var gain = Child(esc.transform, "Row").AddComponent<MenuSliderPlayerMicGain>();
-            gain.playerPhoton = player;
-            gain.menuSlider = gain.gameObject.AddComponent<MenuSlider>();
-            var name = gain.menuSlider.elementNameText = Child(gain.transform, "Name").AddComponent<TextMeshProUGUI>();
-            name.text = player.NickName;
-            name.rectTransform.sizeDelta = new Vector2(200f, 40f);
-            name.rectTransform.position = NameOf(player);
-            var steam = Child(gain.transform, "Steam").AddComponent<MenuElementSliderPlayerMicGainSteam>();
-            EscIcons[player] = steam.icon = Child(steam.transform, "Icon").AddComponent<RawImage>();
-            var listed = Child(lobby.transform, "Listed").AddComponent<MenuPlayerListed>();
-            listed.playerPhoton = player;
-            lobby.menuPlayerListedList.Add(listed);
-            var listedSteam = Child(listed.transform, "Steam").AddComponent<MenuPlayerListedSteam>();
-            LobbyIcons[player] = listedSteam.icon = Child(listedSteam.transform, "Icon").AddComponent<RawImage>();
-        }
+        PhotonNetwork.AddPlayer(Bob);
+        PhotonNetwork.AddPlayer(Carol);
+        MenuManager.instance.PageOpen(MenuPageIndex.Lobby);
+        MenuManager.instance.PageOpen(MenuPageIndex.Esc);
+        foreach (var row in MenuPageEsc.instance.GetComponentsInChildren<MenuSliderPlayerMicGain>())
+            EscIcons[row.playerPhoton] = row.GetComponentInChildren<MenuElementSliderPlayerMicGainSteam>().icon;
+        foreach (var listed in MenuPageLobby.instance.menuPlayerListedList)
+            LobbyIcons[listed.playerPhoton] = listed.GetComponentInChildren<MenuPlayerListedSteam>().icon;
     }
 
-    public static Vector2 NameOf(Player player) => new(400f, 800f - 100f * player.ActorNumber);
+    public static Vector2 NameOf(Player player) => MenuScene.NameOf(player);
 
     /// <summary>What a restart leaves of the blocklist: nothing in memory, the file on disk.</summary>
     public static void Restart() => typeof(Blocklist).GetField("_entries", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
@@ -97,13 +76,6 @@ internal sealed class SecurityScene : IDisposable
         var go = new GameObject(name, typeof(RectTransform));
         _objects.Add(go);
         return go.AddComponent<T>();
-    }
-
-    private static GameObject Child(Transform parent, string name)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        return go;
     }
 
     public static void Tap(KeyCode key)
@@ -154,6 +126,8 @@ internal sealed class SecurityScene : IDisposable
         foreach (var (field, value) in new (string, object)[] { ("_tab", 0), ("_filter", ""), ("_newId", ""), ("_newName", "") })
             typeof(BlocklistMenu).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);
         foreach (GameObject go in _objects) UnityEngine.Object.Destroy(go);
+        UnityEngine.Object.Destroy(MenuPageEsc.instance.gameObject);
+        UnityEngine.Object.Destroy(MenuPageLobby.instance.gameObject);
         MenuManager.instance = null;
         MenuPageEsc.instance = null;
         MenuPageLobby.instance = null;

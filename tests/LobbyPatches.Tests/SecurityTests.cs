@@ -34,33 +34,36 @@ public sealed class SecurityTests : IDisposable
 
     private void RightClick(Player player) => Click(1, NameOf(player));
 
+    private static bool Crossed(RawImage icon) => icon.transform.Find("LobbyPatches_BlockedMark/Cross") is { } cross && cross.gameObject.activeInHierarchy;
+
     [Fact]
     public void PlayerMenu_BlockWritesTheFile_UnblockTakesThemOff_AndIsHiddenWithPlayerMenuOff()
     {
         Sec.PlayerMenu.Value = true;
-        RightClick(_scene.Bob);
+        RightClick(_scene.Carol);
         Choose("Block");
-        Assert.True(Logged("Info", "[Security] Added Bob (bob-id) to the blocklist."));
+        Assert.True(Logged("Info", "[Security] Added Carol (carol-id) to the blocklist."));
+        Seconds(0.3f);
+        Assert.True(Crossed(_scene.EscIcons[_scene.Carol]));
         string[] lines = FileLines();
         Assert.Equal(BlocklistEntries.Header, lines[0]);
         string[] row = lines[1].Split('\t');
-        Assert.Equal(["bob-id", "Bob"], row[..2]);
+        Assert.Equal(["carol-id", "Carol"], row[..2]);
         Assert.InRange(long.Parse(row[2]), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
-        RightClick(_scene.Bob);
+        RightClick(_scene.Carol);
         Choose("Unblock");
-        Assert.True(Logged("Info", "[Security] Took Bob (bob-id) off the blocklist."));
+        Assert.True(Logged("Info", "[Security] Took Carol (carol-id) off the blocklist."));
         Assert.Equal([BlocklistEntries.Header], FileLines());
 
         Sec.PlayerMenu.Value = false;
-        RightClick(_scene.Bob);
+        RightClick(_scene.Carol);
         Assert.False(Shows("Block"));
     }
 
     [Fact]
     public void RedCross_ShowsOnBlockedPlayersIconsInBothLists_UntilUnblockedOrPlayerMenuOff()
     {
-        bool Crossed(RawImage icon) => icon.transform.Find("LobbyPatches_BlockedMark/Cross") is { } cross && cross.gameObject.activeInHierarchy;
         Blocklist.Add("bob-id", "Bob");
         Sec.PlayerMenu.Value = true;
         Seconds(0.3f);
@@ -240,17 +243,33 @@ public sealed class SecurityTests : IDisposable
     public void GriefProtection_DropsAGuardedRpcFromNeitherHostNorOwner_NamedOrIndexed(string method, bool byIndex, int sender, bool runs)
     {
         Sec.GriefProtection.Value = true;
-        PhotonNetwork.PhotonServerSettings.RpcList = ["ChatMessageSendRPC", "ToggleItemRPC", "ToggleItemLogic"];
-        var item = _scene.Add<ItemToggle>("Item");
-        item.photonView = item.gameObject.AddComponent<PhotonView>();
-        item.photonView.ViewID = 40;
-        item.photonView.Owner = _scene.Carol;
+        var item = CarolsItem();
         var data = new Hashtable { [(byte)0] = 40, [(byte)4] = new object[] { true, sender } };
         if (byIndex) data[(byte)5] = (byte)PhotonNetwork.PhotonServerSettings.RpcList.IndexOf(method);
         else data[(byte)3] = method;
         PhotonNetwork.ExecuteRpc(data, PhotonNetwork.CurrentRoom.GetPlayer(sender));
         Assert.Equal(runs, item.toggleState);
         Assert.Equal(!runs, Logged("Warning", $"[Security] Dropped '{method}' from Bob (actor 2) targeting an object owned by Carol (actor 3)."));
+    }
+
+    private ItemToggle CarolsItem()
+    {
+        PhotonNetwork.PhotonServerSettings.RpcList = ["ChatMessageSendRPC", "ToggleItemRPC", "ToggleItemLogic"];
+        var item = _scene.Add<ItemToggle>("Item");
+        item.photonView = item.gameObject.AddComponent<PhotonView>();
+        item.photonView.ViewID = 40;
+        item.photonView.Owner = _scene.Carol;
+        return item;
+    }
+
+    [Fact]
+    public void AnRpcIndexOutsideTheList_IsLoggedUnnamed_AndDropped()
+    {
+        Sec.GriefProtection.Value = Sec.NetworkLogging.Value = true;
+        var item = CarolsItem();
+        PhotonNetwork.ExecuteRpc(new Hashtable { [(byte)0] = 40, [(byte)5] = (byte)3, [(byte)4] = new object[] { true, 2 } }, _scene.Bob);
+        Assert.False(item.toggleState);
+        Assert.True(Logged("Info", "[Security] rpc '?' from Bob (actor 2) -> view 40."));
     }
 
     [Fact]
