@@ -1,7 +1,8 @@
 // Stand-in for the game's PhysGrabObject (a body players grab with their beam) and PhysGrabHinge.
 // Grabbers are listed by the host: at once on the master or in singleplayer, on a client when the
 // host's GrabPlayerAddRPC arrives. The Override* calls put their value on the rigidbody or in the
-// matching field; OverrideTimersTick counts the override timers down on the host.
+// matching field. Each fixed step, FixedUpdate runs OverrideTimersTick, which counts the override
+// timers down on the host, and PhysicsGrabbingManipulation.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -63,6 +64,13 @@ public partial class PhysGrabObject : MonoBehaviour
         if (!grabber || playerGrabbing.Contains(grabber)) return;
         playerGrabbing.Add(grabber);
         grabbed = true;
+    }
+
+    // The game's fixed step for the body: its override timers, then its grabbers' beams.
+    public void FixedUpdate()
+    {
+        OverrideTimersTick();
+        PhysicsGrabbingManipulation();
     }
 
     // Only where this client is the body's master, each grabber's beam springs its grab point toward

@@ -133,7 +133,7 @@ public sealed class CartTests : IDisposable
         beam.physGrabPointPullerPosition = beam.physGrabPoint.position + V(1f, 0f, 0f);
         cart.rb.linearVelocity = Vector3.zero;
 
-        cart.physGrabObject.PhysicsGrabbingManipulation();
+        Steps(1);
 
         // 1 N for a step moves the cart's own 20 kg, though it weighs 22 with its rider.
         Assert.Equal(0.02f / 20f, cart.rb.linearVelocity.x, 6);

@@ -135,9 +135,6 @@ public sealed class PredictionTests : IDisposable
         }
         Assert.Equal(held, box.rb.position);
         Assert.True(Prediction.Get(box).HoldOffset.z > 0.1f);
-
-        box.PhysicsGrabbingManipulation();
-
         Assert.True(box.rb.linearVelocity.z > 0f);
         Assert.Equal(held, _scene.Grabber.physGrabPointPullerPosition);
         Assert.False(box.isMaster);
@@ -157,6 +154,7 @@ public sealed class PredictionTests : IDisposable
         PredictionScene.Step(5);
         box.rb.mass = 3f;
         box.rb.linearDamping = 2f;
+        box.rb.linearVelocity = Vector3.zero;
 
         _scene.Release();
 
@@ -278,12 +276,10 @@ public sealed class PredictionTests : IDisposable
         var box = Held(new Vector3(0f, 0f, 1f));
         box.rb.linearVelocity = other.rb.linearVelocity = Vector3.zero;
         other.playerGrabbing.Add(_scene.Grabber);
-        foreach (var o in new[] { box, other })
-        {
-            o.OverrideTorqueStrength(1f, 1f);
-            o.OverrideTimersTick();
-            o.PhysicsGrabbingManipulation();
-        }
+        box.OverrideTorqueStrength(1f, 1f);
+        other.OverrideTorqueStrength(1f, 1f);
+
+        PredictionScene.Step();
 
         Assert.Equal(0.98f, box.overrideTorqueStrengthTimer, 4);
         Assert.Equal(1f, other.overrideTorqueStrengthTimer);
