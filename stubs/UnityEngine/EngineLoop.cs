@@ -17,7 +17,7 @@ namespace UnityEngine
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
         // One frame: clocks advance, Start for new behaviours, FixedUpdate steps (each followed by
-        // the contacts' OnCollisionEnter/Stay), Update, LateUpdate, OnGUI for Layout, the frame's
+        // the rigidbodies' step and the contacts' OnCollisionEnter/Stay), Update, LateUpdate, OnGUI for Layout, the frame's
         // input events and Repaint; then this frame's key and button presses are cleared.
         public static void RunFrame()
         {
@@ -38,6 +38,7 @@ namespace UnityEngine
                 try
                 {
                     SendAll("FixedUpdate");
+                    Rigidbody.Simulate();
                     Physics.DeliverContacts();
                 }
                 finally { Time.inFixedStep = false; }

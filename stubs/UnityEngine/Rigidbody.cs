@@ -1,5 +1,9 @@
 // Stand-in for UnityEngine.Rigidbody: not simulated. It holds what is set; position and rotation
-// are its transform's; the Add* methods change the velocities as their ForceMode says.
+// are its transform's. The Add* methods gather the velocity changes their ForceMode gives (at the
+// mass and inertia of the moment), and the engine's fixed step joins them to the velocities after
+// FixedUpdate.
+using System.Linq;
+
 namespace UnityEngine
 {
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
@@ -9,6 +13,7 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         private bool _sleeping;
+        private Vector3 _addedVelocity, _addedSpin;
 
         public Vector3 position
         {
@@ -46,7 +51,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            linearVelocity += Change(force, mode, mass);
+            _addedVelocity += Change(force, mode, mass);
             _sleeping = false;
         }
 
@@ -64,8 +69,23 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(frame) * torque;
             Vector3 inertia = mode == ForceMode.Acceleration || mode == ForceMode.VelocityChange ? Vector3.one : inertiaTensor;
             local = new Vector3(local.x / inertia.x, local.y / inertia.y, local.z / inertia.z);
-            angularVelocity += frame * Change(local, mode, 1f);
+            _addedSpin += frame * Change(local, mode, 1f);
             _sleeping = false;
+        }
+
+        // The engine's fixed step, after FixedUpdate: the gathered changes join the velocities of
+        // non-kinematic bodies.
+        internal static void Simulate()
+        {
+            foreach (Rigidbody rb in Object.Live.OfType<Rigidbody>().ToArray())
+            {
+                if (!rb.isKinematic)
+                {
+                    rb.linearVelocity += rb._addedVelocity;
+                    rb.angularVelocity += rb._addedSpin;
+                }
+                rb._addedVelocity = rb._addedSpin = Vector3.zero;
+            }
         }
 
         private static Vector3 Change(Vector3 amount, ForceMode mode, float mass) => mode switch

@@ -55,7 +55,7 @@ public sealed class EffectTests : IDisposable
         Steps(1);
 
         Assert.Equal((drag, angularDrag, gravity, mass), (prop.rb.linearDamping, prop.rb.angularDamping, prop.rb.useGravity, prop.rb.mass));
-        if (effect == "orb magnet") Assert.Equal(source.rb.linearVelocity, prop.rb.linearVelocity);
+        if (effect == "orb magnet") Assert.True(V(0.05f, 0f, 3f) == prop.rb.linearVelocity); // the orb's, plus 5 N toward it for a step on 2 kg
         if (player) Assert.True(tumble.customGravityOverrideTimer > 0f);
     }
 

@@ -61,12 +61,13 @@ public sealed class GunTests : IDisposable
     {
         Hold();
         Press(true);
+        Steps(1);
         Assert.True(_toggle.toggleState);
         Assert.Equal(-2f, _o.rb.linearVelocity.z, 3); // 4 N·s of recoil on 2 kg, back from the muzzle
         Press(false);
         Assert.Empty(Sent());
 
-        Steps(4);
+        Steps(3);
         Assert.Empty(Sent());
         for (int frame = 0; frame < 4 && Sent().Count == 0; frame++) Steps(1);
         var first = Assert.Single(Sent());
@@ -101,12 +102,15 @@ public sealed class GunTests : IDisposable
         Hold();
 
         Press(true);
+        Steps(1);
         Assert.Equal(-2f, _o.rb.linearVelocity.z, 3);
         _o.rb.linearVelocity = Vector3.zero;
         Press(true);
+        Steps(1);
         Assert.Equal(0f, _o.rb.linearVelocity.z); // the first click still waits for the host's answer
         FromHost("TriggerRPC");
         Press(true);
+        Steps(1);
         Assert.Equal(-2f, _o.rb.linearVelocity.z, 3);
     }
 

@@ -157,6 +157,7 @@ public sealed class PredictionTests : IDisposable
         box.rb.linearVelocity = Vector3.zero;
 
         _scene.Release();
+        PredictionScene.Step();
 
         Assert.DoesNotContain(_scene.Grabber, box.playerGrabbing);
         // 1 m of pull × max(1.5 × 3 kg, 1) × (0.5 + 0.6 of two upgrades), over 3 kg.
