@@ -1,8 +1,9 @@
 // Stand-in for the game's PhysGrabObject (a body players grab with their beam) and PhysGrabHinge.
 // Grabbers are listed by the host: at once on the master or in singleplayer, on a client when the
 // host's GrabPlayerAddRPC arrives. The Override* calls put their value on the rigidbody or in the
-// matching field. Each fixed step, FixedUpdate runs OverrideTimersTick, which counts the override
-// timers down on the host, and PhysicsGrabbingManipulation.
+// matching field, with their time. Each fixed step, FixedUpdate runs OverrideTimersTick, which
+// counts the override timers down on the host and puts the rigidbody's overrides back to the
+// originals as they run out, and PhysicsGrabbingManipulation.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -38,6 +39,9 @@ public partial class PhysGrabObject : MonoBehaviour
     public float overrideTorqueStrength;
     public float overrideTorqueStrengthTimer;
     public float overrideKinematicTimer;
+    public float overrideMassTimer;
+    public float overrideDragTimer;
+    public float overrideAngularDragTimer;
     public float timerAlterDeactivate;
     // -123 means no zero-gravity override is on.
     public float timerZeroGravity = -123f;
@@ -107,6 +111,16 @@ public partial class PhysGrabObject : MonoBehaviour
             if (overrideGrabStrengthTimer > 0f) overrideGrabStrengthTimer -= dt;
             if (overrideTorqueStrengthTimer > 0f) overrideTorqueStrengthTimer -= dt;
             if (overrideKinematicTimer > 0f) overrideKinematicTimer -= dt;
+            if (RunsOut(ref overrideMassTimer)) ResetMass();
+            if (RunsOut(ref overrideDragTimer)) rb.linearDamping = dragOriginal;
+            if (RunsOut(ref overrideAngularDragTimer)) rb.angularDamping = angularDragOriginal;
+            if (RunsOut(ref timerZeroGravity))
+            {
+                timerZeroGravity = -123f;
+                rb.useGravity = true;
+            }
+
+            bool RunsOut(ref float timer) => timer > 0f && (timer -= dt) <= 0f;
         }
     }
 
@@ -122,13 +136,25 @@ public partial class PhysGrabObject : MonoBehaviour
         overrideTorqueStrengthTimer = time;
     }
 
-    public void OverrideMass(float value, float time) => rb.mass = value;
+    public void OverrideMass(float value, float time)
+    {
+        rb.mass = value;
+        overrideMassTimer = time;
+    }
 
     public void ResetMass() => rb.mass = massOriginal;
 
-    public void OverrideDrag(float value, float time) => rb.linearDamping = value;
+    public void OverrideDrag(float value, float time)
+    {
+        rb.linearDamping = value;
+        overrideDragTimer = time;
+    }
 
-    public void OverrideAngularDrag(float value, float time) => rb.angularDamping = value;
+    public void OverrideAngularDrag(float value, float time)
+    {
+        rb.angularDamping = value;
+        overrideAngularDragTimer = time;
+    }
 
     public void OverrideZeroGravity(float time)
     {

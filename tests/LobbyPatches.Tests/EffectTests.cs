@@ -29,7 +29,7 @@ public sealed class EffectTests : IDisposable
     [InlineData("drone zero gravity", false, 0.1f, 0.1f, false, 2f)]
     [InlineData("drone feather", false, 1f, 5f, true, 1f)]
     [InlineData("drone feather", true, 0f, 0.05f, true, 0.5f)]
-    public void Effect_IsMirroredOnABodyWePredict(string effect, bool player, float drag, float angularDrag, bool gravity, float mass)
+    public void Effect_IsMirroredOnABodyWePredict_AndLapsesOnceItIsGone(string effect, bool player, float drag, float angularDrag, bool gravity, float mass)
     {
         var prop = _scene.Body("prop", Vector3.zero);
         var tumble = player ? _scene.Tumbling(prop) : null;
@@ -57,6 +57,10 @@ public sealed class EffectTests : IDisposable
         Assert.Equal((drag, angularDrag, gravity, mass), (prop.rb.linearDamping, prop.rb.angularDamping, prop.rb.useGravity, prop.rb.mass));
         if (effect == "orb magnet") Assert.True(V(0.05f, 0f, 3f) == prop.rb.linearVelocity); // the orb's, plus 5 N toward it for a step on 2 kg
         if (player) Assert.True(tumble.customGravityOverrideTimer > 0f);
+
+        UnityEngine.Object.Destroy(go);
+        Steps(6);
+        Assert.Equal((0f, 0.05f, true, 2f), (prop.rb.linearDamping, prop.rb.angularDamping, prop.rb.useGravity, prop.rb.mass)); // lapsed with the effect gone
     }
 
     [Fact]
