@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Rigidbody: not simulated. It holds what is set; position and rotation
 // are its transform's. The Add* methods gather the velocity changes their ForceMode gives (at the
 // mass and inertia of the moment), and the engine's fixed step joins them to the velocities after
-// FixedUpdate.
+// FixedUpdate; a non-kinematic body slow enough then falls asleep. A force, or a non-zero velocity
+// set on it, wakes it.
 using System.Linq;
 
 namespace UnityEngine
@@ -12,8 +13,10 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
+        // Unity's default Physics.sleepThreshold: the kinetic energy per unit mass below which a body sleeps.
+        private const float SleepThreshold = 0.005f;
         private bool _sleeping;
-        private Vector3 _addedVelocity, _addedSpin;
+        private Vector3 _linearVelocity, _angularVelocity, _addedVelocity, _addedSpin;
 
         public Vector3 position
         {
@@ -27,8 +30,18 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public Vector3 linearVelocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
+        public Vector3 linearVelocity
+        {
+            get => _linearVelocity;
+            set { _linearVelocity = value; if (value != Vector3.zero) _sleeping = false; }
+        }
+
+        public Vector3 angularVelocity
+        {
+            get => _angularVelocity;
+            set { _angularVelocity = value; if (value != Vector3.zero) _sleeping = false; }
+        }
+
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
@@ -74,15 +87,19 @@ namespace UnityEngine
         }
 
         // The engine's fixed step, after FixedUpdate: the gathered changes join the velocities of
-        // non-kinematic bodies.
+        // non-kinematic bodies, which then fall asleep below the sleep threshold. The plainest
+        // reading of it: half the squared speed plus half the squared angular speed, as if the
+        // inertia per unit mass were one.
         internal static void Simulate()
         {
             foreach (Rigidbody rb in Object.Live.OfType<Rigidbody>().ToArray())
             {
                 if (!rb.isKinematic)
                 {
-                    rb.linearVelocity += rb._addedVelocity;
-                    rb.angularVelocity += rb._addedSpin;
+                    rb._linearVelocity += rb._addedVelocity;
+                    rb._angularVelocity += rb._addedSpin;
+                    float energy = 0.5f * (rb._linearVelocity.sqrMagnitude + rb._angularVelocity.sqrMagnitude);
+                    if (energy < SleepThreshold) rb._sleeping = true;
                 }
                 rb._addedVelocity = rb._addedSpin = Vector3.zero;
             }

@@ -188,6 +188,7 @@ public sealed class PredictionTests : IDisposable
     [InlineData("teleport", "the host teleported it", "ended (snapped to the host)", true)]
     [InlineData("host kinematic", "the host has it kinematic", "ended (snapped to the host)", false)]
     [InlineData("kinematic here", "game logic made it kinematic here", "ended (snapped to the host)", false)]
+    [InlineData("settled", "settled", null, false)]
     [InlineData("0.5 m off", "can't get to where the host has it (0.57 m off for 0.30 s)", null, false)]
     [InlineData("0.3 m off", "can't get to where the host has it (0.37 m off for 0.60 s)", null, false)]
     public void HandBack_FollowsLifecyclesRules(string rule, string reason, string ended, bool teleport)
@@ -206,6 +207,7 @@ public sealed class PredictionTests : IDisposable
                 PredictionScene.Step();
                 break;
             case "kinematic here": box.rb.isKinematic = true; PredictionScene.Step(); break;
+            case "settled": _scene.Release(); _scene.HostState(box, At, sleeping: true); PredictionScene.Step(2); break;
             default:
                 _scene.Release();
                 var off = new Vector3(rule == "0.5 m off" ? 0.6f : 0.4f, 0f, 0f);
