@@ -1,6 +1,7 @@
 // Stand-in for the game's PhotonTransformView: syncs a rigidbody over Photon. The owner writes its
 // state; the others read it into the received fields, and their Update puts the rigidbody there.
-// Stream layout (the stand-in's own): position, rotation, velocity, angular velocity, isKinematic, isSleeping.
+// Stream layout (the stand-in's own): position, rotation, velocity, angular velocity, isKinematic,
+// isSleeping, teleport (the owner's flag, so a body it teleports arrives flagged).
 using Photon.Pun;
 using UnityEngine;
 
@@ -38,6 +39,7 @@ public partial class PhotonTransformView : MonoBehaviour
             stream.SendNext(rb.angularVelocity);
             stream.SendNext(rb.isKinematic);
             stream.SendNext(rb.IsSleeping());
+            stream.SendNext(teleport);
             return;
         }
 
@@ -47,6 +49,7 @@ public partial class PhotonTransformView : MonoBehaviour
         receivedAngularVelocity = (Vector3)stream.ReceiveNext();
         isKinematic = (bool)stream.ReceiveNext();
         isSleeping = (bool)stream.ReceiveNext();
+        teleport = (bool)stream.ReceiveNext();
         m_NetworkPosition = receivedPosition;
         m_NetworkRotation = receivedRotation;
         receivedServerTimestamp = info.SentServerTimestamp;

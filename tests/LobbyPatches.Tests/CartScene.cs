@@ -102,7 +102,7 @@ internal sealed class CartScene : IDisposable
     /// <summary>The host's state of a body arriving, sent now on the network's clock.</summary>
     public void HostState(PhysGrabObject o, Vector3 position, Quaternion? rotation = null)
     {
-        var stream = new PhotonStream(false, [position, rotation ?? Quaternion.identity, Vector3.zero, Vector3.zero, false, false]);
+        var stream = new PhotonStream(false, [position, rotation ?? Quaternion.identity, Vector3.zero, Vector3.zero, false, false, false]);
         _stamp = Math.Max(_stamp + 1, (int)(PhotonNetwork.Time * 1000));
         o.photonTransformView.OnPhotonSerializeView(stream, new PhotonMessageInfo(Host, _stamp, null));
     }

@@ -80,10 +80,10 @@ internal sealed class PredictionScene : IDisposable
 
     /// <summary>The host's state for the body, sent now: read by the body's view as Photon delivers it.</summary>
     public void HostState(PhysGrabObject o, Vector3 position, Vector3 velocity = default, Quaternion? rotation = null,
-        bool kinematic = false, bool sleeping = false)
+        bool kinematic = false, bool sleeping = false, bool teleport = false)
     {
         var view = o.photonTransformView;
-        var stream = new PhotonStream(false, [position, rotation ?? Quaternion.identity, velocity, Vector3.zero, kinematic, sleeping]);
+        var stream = new PhotonStream(false, [position, rotation ?? Quaternion.identity, velocity, Vector3.zero, kinematic, sleeping, teleport]);
         view.OnPhotonSerializeView(stream, new PhotonMessageInfo(Host, (int)Math.Round(PhotonNetwork.Time * 1000), view.GetComponent<PhotonView>()));
     }
 

@@ -199,7 +199,7 @@ public sealed class PredictionTests : IDisposable
         {
             case "remote": _scene.HostAdds(box, _scene.Remote()); _scene.HostState(box, At); break;
             case "far": _scene.HostState(box, At + new Vector3(4f, 0f, 0f)); break;
-            case "teleport": view.teleport = true; _scene.HostState(box, At); break;
+            case "teleport": _scene.HostState(box, At, teleport: true); break;
             case "host kinematic":
                 _scene.HostState(box, At, kinematic: true);
                 PredictionScene.Step(10);
@@ -229,8 +229,7 @@ public sealed class PredictionTests : IDisposable
     public void Resume_PredictsWhatOurGrabberStillHoldsAgain()
     {
         var box = Held();
-        box.photonTransformView.teleport = true;
-        _scene.HostState(box, At);
+        _scene.HostState(box, At, teleport: true);
         Assert.Equal(PredictionState.None, Prediction.StateOf(box));
 
         PredictionScene.Step(2);
@@ -392,8 +391,7 @@ public sealed class PredictionTests : IDisposable
         _scene.HostState(box, At + new Vector3(0.2f, 0f, 0f));
         _scene.Release();
         PredictionScene.Step();
-        box.photonTransformView.teleport = true;
-        _scene.HostState(box, At);
+        _scene.HostState(box, At, teleport: true);
 
         var lines = Log.Split('\n');
         Assert.Contains(lines, l => l.Contains("Box: host state at ") && l.Contains("off 0.200 m") && l.Contains(", held here")
