@@ -1,5 +1,10 @@
 // Stand-in for UnityEngine.Rigidbody: not simulated. It holds what is set; position and rotation
-// are its transform's; the Add* methods change the velocities as their ForceMode says.
+// are its transform's. The Add* methods gather the velocity changes their ForceMode gives (at the
+// mass and inertia of the moment), and the engine's fixed step joins them to the velocities after
+// FixedUpdate; a non-kinematic body slow enough then falls asleep. A force, or a non-zero velocity
+// set on it, wakes it.
+using System.Linq;
+
 namespace UnityEngine
 {
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
@@ -8,7 +13,10 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
+        // Unity's default Physics.sleepThreshold: the kinetic energy per unit mass below which a body sleeps.
+        private const float SleepThreshold = 0.005f;
         private bool _sleeping;
+        private Vector3 _linearVelocity, _angularVelocity, _addedVelocity, _addedSpin;
 
         public Vector3 position
         {
@@ -22,8 +30,18 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public Vector3 linearVelocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
+        public Vector3 linearVelocity
+        {
+            get => _linearVelocity;
+            set { _linearVelocity = value; if (value != Vector3.zero) _sleeping = false; }
+        }
+
+        public Vector3 angularVelocity
+        {
+            get => _angularVelocity;
+            set { _angularVelocity = value; if (value != Vector3.zero) _sleeping = false; }
+        }
+
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
@@ -46,7 +64,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            linearVelocity += Change(force, mode, mass);
+            _addedVelocity += Change(force, mode, mass);
             _sleeping = false;
         }
 
@@ -64,8 +82,27 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(frame) * torque;
             Vector3 inertia = mode == ForceMode.Acceleration || mode == ForceMode.VelocityChange ? Vector3.one : inertiaTensor;
             local = new Vector3(local.x / inertia.x, local.y / inertia.y, local.z / inertia.z);
-            angularVelocity += frame * Change(local, mode, 1f);
+            _addedSpin += frame * Change(local, mode, 1f);
             _sleeping = false;
+        }
+
+        // The engine's fixed step, after FixedUpdate: the gathered changes join the velocities of
+        // non-kinematic bodies, which then fall asleep below the sleep threshold. The plainest
+        // reading of it: half the squared speed plus half the squared angular speed, as if the
+        // inertia per unit mass were one.
+        internal static void Simulate()
+        {
+            foreach (Rigidbody rb in Object.Live.OfType<Rigidbody>().ToArray())
+            {
+                if (!rb.isKinematic)
+                {
+                    rb._linearVelocity += rb._addedVelocity;
+                    rb._angularVelocity += rb._addedSpin;
+                    float energy = 0.5f * (rb._linearVelocity.sqrMagnitude + rb._angularVelocity.sqrMagnitude);
+                    if (energy < SleepThreshold) rb._sleeping = true;
+                }
+                rb._addedVelocity = rb._addedSpin = Vector3.zero;
+            }
         }
 
         private static Vector3 Change(Vector3 amount, ForceMode mode, float mass) => mode switch

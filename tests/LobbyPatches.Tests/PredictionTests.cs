@@ -135,9 +135,6 @@ public sealed class PredictionTests : IDisposable
         }
         Assert.Equal(held, box.rb.position);
         Assert.True(Prediction.Get(box).HoldOffset.z > 0.1f);
-
-        box.PhysicsGrabbingManipulation();
-
         Assert.True(box.rb.linearVelocity.z > 0f);
         Assert.Equal(held, _scene.Grabber.physGrabPointPullerPosition);
         Assert.False(box.isMaster);
@@ -157,8 +154,10 @@ public sealed class PredictionTests : IDisposable
         PredictionScene.Step(5);
         box.rb.mass = 3f;
         box.rb.linearDamping = 2f;
+        box.rb.linearVelocity = Vector3.zero;
 
         _scene.Release();
+        PredictionScene.Step();
 
         Assert.DoesNotContain(_scene.Grabber, box.playerGrabbing);
         // 1 m of pull × max(1.5 × 3 kg, 1) × (0.5 + 0.6 of two upgrades), over 3 kg.
@@ -189,6 +188,7 @@ public sealed class PredictionTests : IDisposable
     [InlineData("teleport", "the host teleported it", "ended (snapped to the host)", true)]
     [InlineData("host kinematic", "the host has it kinematic", "ended (snapped to the host)", false)]
     [InlineData("kinematic here", "game logic made it kinematic here", "ended (snapped to the host)", false)]
+    [InlineData("settled", "settled", null, false)]
     [InlineData("0.5 m off", "can't get to where the host has it (0.57 m off for 0.30 s)", null, false)]
     [InlineData("0.3 m off", "can't get to where the host has it (0.37 m off for 0.60 s)", null, false)]
     public void HandBack_FollowsLifecyclesRules(string rule, string reason, string ended, bool teleport)
@@ -199,7 +199,7 @@ public sealed class PredictionTests : IDisposable
         {
             case "remote": _scene.HostAdds(box, _scene.Remote()); _scene.HostState(box, At); break;
             case "far": _scene.HostState(box, At + new Vector3(4f, 0f, 0f)); break;
-            case "teleport": view.teleport = true; _scene.HostState(box, At); break;
+            case "teleport": _scene.HostState(box, At, teleport: true); break;
             case "host kinematic":
                 _scene.HostState(box, At, kinematic: true);
                 PredictionScene.Step(10);
@@ -207,6 +207,7 @@ public sealed class PredictionTests : IDisposable
                 PredictionScene.Step();
                 break;
             case "kinematic here": box.rb.isKinematic = true; PredictionScene.Step(); break;
+            case "settled": _scene.Release(); _scene.HostState(box, At, sleeping: true); PredictionScene.Step(2); break;
             default:
                 _scene.Release();
                 var off = new Vector3(rule == "0.5 m off" ? 0.6f : 0.4f, 0f, 0f);
@@ -228,8 +229,7 @@ public sealed class PredictionTests : IDisposable
     public void Resume_PredictsWhatOurGrabberStillHoldsAgain()
     {
         var box = Held();
-        box.photonTransformView.teleport = true;
-        _scene.HostState(box, At);
+        _scene.HostState(box, At, teleport: true);
         Assert.Equal(PredictionState.None, Prediction.StateOf(box));
 
         PredictionScene.Step(2);
@@ -278,12 +278,10 @@ public sealed class PredictionTests : IDisposable
         var box = Held(new Vector3(0f, 0f, 1f));
         box.rb.linearVelocity = other.rb.linearVelocity = Vector3.zero;
         other.playerGrabbing.Add(_scene.Grabber);
-        foreach (var o in new[] { box, other })
-        {
-            o.OverrideTorqueStrength(1f, 1f);
-            o.OverrideTimersTick();
-            o.PhysicsGrabbingManipulation();
-        }
+        box.OverrideTorqueStrength(1f, 1f);
+        other.OverrideTorqueStrength(1f, 1f);
+
+        PredictionScene.Step();
 
         Assert.Equal(0.98f, box.overrideTorqueStrengthTimer, 4);
         Assert.Equal(1f, other.overrideTorqueStrengthTimer);
@@ -393,8 +391,7 @@ public sealed class PredictionTests : IDisposable
         _scene.HostState(box, At + new Vector3(0.2f, 0f, 0f));
         _scene.Release();
         PredictionScene.Step();
-        box.photonTransformView.teleport = true;
-        _scene.HostState(box, At);
+        _scene.HostState(box, At, teleport: true);
 
         var lines = Log.Split('\n');
         Assert.Contains(lines, l => l.Contains("Box: host state at ") && l.Contains("off 0.200 m") && l.Contains(", held here")
