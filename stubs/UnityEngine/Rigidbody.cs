@@ -92,7 +92,7 @@ namespace UnityEngine
         // inertia per unit mass were one.
         internal static void Simulate()
         {
-            foreach (Rigidbody rb in Object.Live.OfType<Rigidbody>().ToArray())
+            foreach (Rigidbody rb in Object.Live.OfType<Rigidbody>())
             {
                 if (!rb.isKinematic)
                 {
