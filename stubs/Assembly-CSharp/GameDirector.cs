@@ -22,12 +22,12 @@ public partial class GameDirector : MonoBehaviour
 public partial class GameManager : MonoBehaviour
 {
     public static GameManager instance;
-    // The mic gain each player was given, by Steam id; 0.5 when none was set.
+    // The mic gain each player was given, by Steam id; 0.5 when none was set or the player has no id.
     public Dictionary<string, float> playerMicrophoneSettings = new();
 
     public static bool Multiplayer() => Photon.Pun.PhotonNetwork.InRoom;
 
-    public float PlayerMicrophoneSettingGet(string _name) => playerMicrophoneSettings.TryGetValue(_name, out float gain) ? gain : 0.5f;
+    public float PlayerMicrophoneSettingGet(string _name) => _name != null && playerMicrophoneSettings.TryGetValue(_name, out float gain) ? gain : 0.5f;
 
     public void PlayerMicrophoneSettingSet(string _name, float _value) => playerMicrophoneSettings[_name] = _value;
 }

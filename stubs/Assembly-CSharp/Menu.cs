@@ -135,7 +135,8 @@ public partial class MenuPageLobby : MonoBehaviour
     public MenuPage menuPage;
     public List<MenuPlayerListed> menuPlayerListedList = new();
 
-    // A row for each player in the room: the player's name, their Photon player and the Steam icon.
+    // A row for each player in the room: the player's name, their Photon player and avatar, and the
+    // Steam icon.
     private void Awake()
     {
         instance = this;
@@ -146,6 +147,7 @@ public partial class MenuPageLobby : MonoBehaviour
             GameObject row = PlayerRowLayout.Row(transform, "Menu Player Listed", i);
             MenuPlayerListed listed = row.AddComponent<MenuPlayerListed>();
             listed.playerPhoton = players[i];
+            listed.playerAvatar = SemiFunc.PlayerAvatarGetFromPhotonPlayer(players[i]);
             listed.playerName = PlayerRowLayout.Name(row, players[i].NickName, 26f);
             var steam = PlayerRowLayout.Child(row.transform, "Steam").AddComponent<MenuPlayerListedSteam>();
             steam.icon = PlayerRowLayout.Child(steam.transform, "Icon").AddComponent<RawImage>();

@@ -9,12 +9,13 @@ namespace LobbyPatches.Tests;
 /// <summary>
 /// A multiplayer level loading, as the game sets it up: the director in Load, the loading screen
 /// up, the HUD canvas (sorting order 5) with the menu holder and cursor, the network manager, and
-/// one other player ("Ann") whose avatar has no voice chat yet. Dispose takes it all down.
+/// two other players: "Ann", a guest with no user id whose avatar has no voice chat yet, and "Ben".
+/// Dispose takes it all down.
 /// </summary>
 internal sealed class LoadingPlayerListScene : IDisposable
 {
     public const string GamePrompt = "Stuck? Press [back] to leave";
-    public readonly Player Other = new(2, "Ann");
+    public readonly Player Other = new(2, "Ann"), Ben = new(3, "Ben", "ben-id");
     public readonly GameDirector Director;
     public readonly LoadingUI Loading;
     public readonly NetworkManager Network;
@@ -28,6 +29,7 @@ internal sealed class LoadingPlayerListScene : IDisposable
         Time.unscaledDeltaTime = 0.02f;
         PhotonNetwork.EnterRoom("room", new Player(1, "Me"));
         PhotonNetwork.AddPlayer(Other);
+        PhotonNetwork.AddPlayer(Ben);
         GameDirector.instance = Director = Make<GameDirector>();
         GameManager.instance = Make<GameManager>();
         NetworkManager.instance = Network = Make<NetworkManager>();

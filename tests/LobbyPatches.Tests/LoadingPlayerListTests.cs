@@ -80,7 +80,11 @@ public sealed class LoadingPlayerListTests : IDisposable
         Assert.All(new[] { "Panel", "Header", "Menu Element Player Avatar", "Menu Button Continue" },
             name => Assert.False(_scene.Child(name), name));
         Assert.True(_scene.Row.gameObject.activeInHierarchy);
-        Assert.Equal("Ann", _scene.Row.menuSlider.elementNameText.text);
+        // The guest's row takes the default mic setting, and the rows after it are laid out too.
+        var rows = MenuPageEsc.instance.GetComponentsInChildren<MenuSliderPlayerMicGain>();
+        Assert.Equal(["Ann", "Ben"], rows.Select(row => row.menuSlider.elementNameText.text));
+        Assert.Equal(0.5f, rows[0].menuSlider.currentValue);
+        Assert.NotNull(rows[1].GetComponentInChildren<MenuElementSliderPlayerMicGainSteam>());
         var pageCanvas = _scene.Page.GetComponent<Canvas>();
         Assert.True(pageCanvas.overrideSorting);
         Assert.Equal((6, 7), (pageCanvas.sortingOrder, _scene.CursorCanvas.sortingOrder));

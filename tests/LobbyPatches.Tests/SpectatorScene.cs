@@ -76,6 +76,14 @@ internal sealed class SpectatorScene : IDisposable
         MenuManager.instance.currentMenuPage = Add<MenuPage>("Page");
     }
 
+    /// <summary>The lobby page, opened as the game opens it, with its rows for the room's players.</summary>
+    public MenuPageLobby OpenLobby()
+    {
+        MenuManager.instance ??= Add<MenuManager>("MenuManager");
+        _objects.Add(MenuManager.instance.PageOpen(MenuPageIndex.Lobby).gameObject);
+        return MenuPageLobby.instance;
+    }
+
     public void Set<T>(ConfigEntry<T> entry, T value)
     {
         T old = entry.Value;
@@ -178,6 +186,7 @@ internal sealed class SpectatorScene : IDisposable
         SpectateCamera.instance = null;
         SpectateNameUI.instance = null;
         MenuManager.instance = null;
+        MenuPageLobby.instance = null;
         InputManager.instance = null;
         PlayerAvatar.instance = null;
         PlayerVoiceChat.instance = null;

@@ -104,14 +104,8 @@ public sealed class SpectatorsTests : IDisposable
         SpectateNameUI.instance = _scene.Add<SpectateNameUI>("Spectate Name");
         var spectateName = SpectateNameUI.instance.Text = _scene.Add<TextMeshProUGUI>("Text", SpectateNameUI.instance.transform);
         spectateName.text = "Dave";
-        var rows = new[] { dave, bob }.Select(player =>
-        {
-            var row = _scene.Add<MenuPlayerListed>("Listed " + player.NickName);
-            row.playerAvatar = _scene.Avatars[player];
-            row.playerName = _scene.Add<TextMeshProUGUI>("Name", row.transform);
-            row.playerName.text = player.NickName;
-            return row.playerName;
-        }).ToArray();
+        var lobby = _scene.OpenLobby();
+        var rows = new[] { dave, bob }.Select(player => lobby.menuPlayerListedList.Single(row => row.playerPhoton == player).playerName).ToArray();
         PluginHost.Frames(30);
 
         foreach (var text in new[] { _scene.Avatars[dave].worldSpaceUIPlayerName.text, spectateName, rows[0] })
