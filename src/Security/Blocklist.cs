@@ -19,6 +19,9 @@ namespace LobbyPatches.Features.Security
 
         private static BlocklistEntries _entries;
 
+        /// <summary>Set when the file is there but could not be read: it then keeps what it holds.</summary>
+        private static bool _unreadable;
+
         /// <summary>Fires after a player is added or removed. How the menu stays level with edits elsewhere.</summary>
         internal static event Action Changed;
 
@@ -106,10 +109,11 @@ namespace LobbyPatches.Features.Security
             }
             catch (Exception thrown)
             {
+                _unreadable = true;
                 Plugin.Logger.LogError($"[Security] Could not read the blocklist from {FilePath}: {thrown}");
             }
 
-            // After a read error this session starts from an empty list.
+            // After a read error this session starts from an empty list, and the file is not overwritten.
             return new BlocklistEntries();
         }
 
@@ -117,7 +121,14 @@ namespace LobbyPatches.Features.Security
         {
             try
             {
-                // Rewrites the whole file from memory on every change.
+                // Rewrites the whole file from memory on every change, unless it could not be read:
+                // the players stored in it would be lost.
+                if (_unreadable)
+                {
+                    Plugin.Logger.LogError($"[Security] The blocklist is not saved: {FilePath} could not be read, and keeps its players.");
+                    return;
+                }
+
                 File.WriteAllLines(FilePath, Entries.Format());
             }
             catch (Exception thrown)

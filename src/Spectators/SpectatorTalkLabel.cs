@@ -244,10 +244,11 @@ internal sealed class SpectatorTalkLabel : WorldSpaceUIChild
         _text.color = Color.Lerp(_text.color, color, Time.deltaTime * FadeSpeed);
         _icon.color = Color.Lerp(_icon.color, hearing ? SpectatorBadge.Tint : MutedColor, Time.deltaTime * FadeSpeed);
 
-        // Shrink rapidly with distance, and scale the icon to the same height.
+        // Shrink rapidly with distance, and scale the icon with it, 0.6 of the font size as on the
+        // badges and the list's rows.
         float fontSize = Mathf.Max(20f - distance, MinFontSize);
         _text.fontSize = fontSize;
-        _iconLayout.preferredHeight = fontSize * HeightAboveHead;
+        _iconLayout.preferredHeight = fontSize * 0.6f;
         _iconLayout.preferredWidth = _iconLayout.preferredHeight * EyeIcon.AspectRatio;
 
         // Set before base.Update runs, so the tracking uses this frame's head position.

@@ -478,7 +478,13 @@ namespace LobbyPatches.Features.ZeroPingPhysics
                 return "";
             }
 
-            bool sprinting = handle.listOfAllGrabbers[0].playerAvatar.isSprinting;
+            PhysGrabber puller = handle.listOfAllGrabbers[0];
+            bool sprinting = puller.playerAvatar.isSprinting;
+            // As in Steer, only sprinting along the cart's facing widens the sizes.
+            Vector3 pullerVel = puller.isLocal && PlayerController.instance
+                ? PlayerController.instance.rb.linearVelocity
+                : puller.playerAvatar.rbVelocityRaw;
+            bool widened = sprinting && Vector3.Dot(pullerVel, _rb.rotation * Vector3.forward) > 0f;
 
             // Each recorded pose's follow point at the host's speed, against the host's
             // position; ours from the latest pose at our speed.
@@ -490,7 +496,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             Vector3 ourTarget = default;
             foreach ((float time, Vector3 pos, Vector3 forward) in _puller)
             {
-                Vector3 target = pos + forward * FollowDistance(hostVelocity, forward, sprinting);
+                Vector3 target = pos + forward * FollowDistance(hostVelocity, forward, sprinting, widened);
                 float gap = Flat(hostPosition - target).magnitude;
                 if (gap < closest)
                 {
@@ -499,7 +505,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
                 }
 
                 // Only the last pass counts, so ourTarget comes from the newest pose.
-                ourTarget = pos + forward * FollowDistance(_rb.linearVelocity, forward, sprinting);
+                ourTarget = pos + forward * FollowDistance(_rb.linearVelocity, forward, sprinting, widened);
             }
 
             // With the history full and the oldest pose the best match, the host may steer by an
@@ -515,11 +521,11 @@ namespace LobbyPatches.Features.ZeroPingPhysics
         /// <summary>
         /// The same lerp CartSteer runs, with this cart's own sizes.
         /// </summary>
-        private float FollowDistance(Vector3 velocity, Vector3 forward, bool sprinting)
+        private float FollowDistance(Vector3 velocity, Vector3 forward, bool sprinting, bool widened)
         {
             float midSize = _cart.isSmallCart ? 1.5f : 2f;
             float bigSize = _cart.isSmallCart ? 2f : 2.5f;
-            if (sprinting)
+            if (widened)
             {
                 midSize = 3f;
                 bigSize = 4f;

@@ -145,8 +145,8 @@ internal sealed class CartTurret
         var speed = axis * angle * Mathf.Deg2Rad / Time.fixedDeltaTime - _rb.angularVelocity;
         // Into the inertia frame, scaled by the principal moments and back to world, which turns
         // the speed change into an angular impulse.
-        var torque = _rb.inertiaTensorRotation * (Quaternion.Inverse(self) * speed);
+        var torque = Quaternion.Inverse(_rb.inertiaTensorRotation) * (Quaternion.Inverse(self) * speed);
         torque.Scale(_rb.inertiaTensor);
-        return Vector3.ClampMagnitude(self * (Quaternion.Inverse(_rb.inertiaTensorRotation) * torque), maxSpeed);
+        return Vector3.ClampMagnitude(self * (_rb.inertiaTensorRotation * torque), maxSpeed);
     }
 }

@@ -55,7 +55,11 @@ internal sealed class SecurityScene : IDisposable
     public static Vector2 NameOf(Player player) => MenuScene.NameOf(player);
 
     /// <summary>What a restart leaves of the blocklist: nothing in memory, the file on disk.</summary>
-    public static void Restart() => typeof(Blocklist).GetField("_entries", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+    public static void Restart()
+    {
+        typeof(Blocklist).GetField("_entries", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        typeof(Blocklist).GetField("_unreadable", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+    }
 
     public PlayerAvatar Avatar(Player player, int viewId)
     {

@@ -158,12 +158,19 @@ public sealed class SecurityTests : IDisposable
     }
 
     [Fact]
-    public void List_IsReadAfterARestart_SkipsBlanksCommentsAndRepeats_AndFollowsRenames()
+    public void List_IsReadAfterARestart_SkipsBlanksCommentsAndRepeats_FollowsRenames_AndIsKeptWhenUnreadable()
     {
         File.WriteAllLines(FilePath, ["# note", "", "bob-id\tBobby\t1700000000\tOldBob", "bob-id\tDup\t5", "carol-id\tCarol\t1700000000"]);
         Restart();
         Seconds(1.1f);
-        Assert.Equal([BlocklistEntries.Header, "bob-id\tBob\t1700000000\tBobby\tOldBob", "carol-id\tCarol\t1700000000"], FileLines());
+        string[] kept = [BlocklistEntries.Header, "bob-id\tBob\t1700000000\tBobby\tOldBob", "carol-id\tCarol\t1700000000"];
+        Assert.Equal(kept, FileLines());
+
+        // Another program holds the file while the list is read; a block made after that leaves it whole.
+        Restart();
+        using (new FileStream(FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) Assert.False(Blocklist.Contains("bob-id"));
+        Blocklist.Add("dave-id", "Dave");
+        Assert.Equal(kept, FileLines());
     }
 
     [Fact]

@@ -41,8 +41,9 @@ internal sealed class BlockedPlayer
             }
         }
         AddedAt = addedAt;
-        // Formatted once, in the local time zone. Zero or a negative value leaves it empty.
-        AddedText = addedAt > 0 ? DateTimeOffset.FromUnixTimeSeconds(addedAt).LocalDateTime.ToString("yyyy-MM-dd") : "";
+        // Formatted once, in the local time zone. Zero, a negative value or one past the last date
+        // leaves it empty.
+        AddedText = addedAt > 0 && addedAt <= DateTimeOffset.MaxValue.ToUnixTimeSeconds() ? DateTimeOffset.FromUnixTimeSeconds(addedAt).LocalDateTime.ToString("yyyy-MM-dd") : "";
     }
 
     /// <summary>Makes <paramref name="name"/> the display name, keeping the old ones for the filter.</summary>
