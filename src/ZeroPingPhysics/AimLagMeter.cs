@@ -59,7 +59,7 @@ internal sealed class AimLagMeter {
         // the host kicks the spring when it fires, and for a while after, so rotation measured
         // from the kick onward is the recoil (and the minigun spool's build) rather than aim;
         // anything reaching back past the kick would read as that recoil too
-        _quietUntil = System.Math.Max(_quietUntil, timeline.ToLocal(hostStamp) + 0.6);
+        _quietUntil = System.Math.Max(_quietUntil, timeline.ToLocal(hostStamp) + ShotTiming.RecoilSettle);
     }
 
     /// <summary>The estimate at <paramref name="speed"/>.</summary>
