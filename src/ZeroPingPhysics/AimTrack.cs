@@ -225,11 +225,11 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             }
 
             // No lag may reach back past the oldest state we have recorded.
-            double older = _time[(_newest - _count + 1 + Capacity) % Capacity];
+            double oldest = _time[(_newest - _count + 1 + Capacity) % Capacity];
             // The window's oldest state minus the lag must not fall before our oldest state. Both
             // histories are in the client's time, so the times compare directly.
-            maxLag = Math.Min(maxLag, _windowTime[0] - older);
-            if (maxLag <= minLag) { reason = string.Format("our record reaches back {0:F0} ms, ", (_time[_newest] - older) * 1000.0) + string.Format("{0:F0} ms + a lag needed", (_time[_newest] - _windowTime[0]) * 1000.0); return -1d; }
+            maxLag = Math.Min(maxLag, _windowTime[0] - oldest);
+            if (maxLag <= minLag) { reason = string.Format("our record reaches back {0:F0} ms, ", (_time[_newest] - oldest) * 1000.0) + string.Format("{0:F0} ms + a lag needed", (_time[_newest] - _windowTime[0]) * 1000.0); return -1d; }
 
             double best = minLag;
             float bestCost = float.MaxValue;
