@@ -208,8 +208,8 @@ internal sealed partial class BodyPrediction
         _aimTrack?.Record(time, after.Position, after.Rotation);
 
         // This takes the holder found before the simulation, not the spring grip.
-        Verdict flow2       = _life.AfterSimulation(dt, held, _game.Settled, _game.HostAsleep, _timeline.Delay);
-        Carry(in flow2);
+        Verdict flowAfter   = _life.AfterSimulation(dt, held, _game.Settled, _game.HostAsleep, _timeline.Delay);
+        Carry(in flowAfter);
     }
 
     // -------------------------------------------------------------- receiving
