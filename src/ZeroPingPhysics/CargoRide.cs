@@ -26,20 +26,20 @@ internal sealed class CargoRide
 		// The rider becomes kinematic, and every solid collider it owns is set to ignore every
 		// solid collider of the cart.
 		item.Rb.isKinematic = true;
-		foreach (Collider a in item.Object.GetComponentsInChildren<Collider>(true))
+		foreach (Collider itemCollider in item.Object.GetComponentsInChildren<Collider>(true))
 		{
-			if (!a || a.isTrigger)
+			if (!itemCollider || itemCollider.isTrigger)
 			{
 				continue;
 			}
 
-			foreach (Collider b in cart.Object.GetComponentsInChildren<Collider>(true))
+			foreach (Collider cartCollider in cart.Object.GetComponentsInChildren<Collider>(true))
 			{
-				if (b && !b.isTrigger)
+				if (cartCollider && !cartCollider.isTrigger)
 				{
 					// Pairs are claimed under this ride, so Release(this) in Detach frees exactly
 					// these.
-					_pairs.Claim(this, a, b);
+					_pairs.Claim(this, itemCollider, cartCollider);
 				}
 			}
 		}
@@ -81,13 +81,13 @@ internal sealed class CargoRide
 		_riding.OnHostPoses(view.receivedPosition, view.receivedRotation, view.receivedServerTimestamp,
 			cartView.receivedPosition, cartView.receivedRotation, cartView.receivedServerTimestamp);
 
-		Rigidbody c = Cart.Rb;
-		_riding.Place(c.position, c.rotation, c.linearVelocity, c.angularVelocity, !c.isKinematic,
-			dt, out Vector3 p, out Quaternion q);
+		Rigidbody cartRb = Cart.Rb;
+		_riding.Place(cartRb.position, cartRb.rotation, cartRb.linearVelocity, cartRb.angularVelocity, !cartRb.isKinematic,
+			dt, out Vector3 position, out Quaternion rotation);
 		// MovePosition and MoveRotation move the kinematic rider within the physics step instead
 		// of teleporting it.
-		Item.Rb.MovePosition(p);
-		Item.Rb.MoveRotation(q);
+		Item.Rb.MovePosition(position);
+		Item.Rb.MoveRotation(rotation);
 		AddWeight();
 	}
 
@@ -95,9 +95,9 @@ internal sealed class CargoRide
 	/// also carries its <c>customGravity</c>.</summary>
 	private void AddWeight()
 	{
-		Rigidbody c = Cart.Rb;
+		Rigidbody cartRb = Cart.Rb;
 		// A kinematic cart takes no forces, and a rider without gravity has no weight to deal.
-		if (c.isKinematic || !Item.Rb.useGravity || !_cargo.PressedOnFloor)
+		if (cartRb.isKinematic || !Item.Rb.useGravity || !_cargo.PressedOnFloor)
 		{
 			// The load already rides on the cart's mass; dealing the weight as well would count it twice.
 			return;
@@ -120,7 +120,7 @@ internal sealed class CargoRide
 			weight -= Vector3.up * _tumble.customGravity;
 		}
 
-		c.AddForceAtPosition(weight, point, ForceMode.Force);
+		cartRb.AddForceAtPosition(weight, point, ForceMode.Force);
 		// Only the magnitude is summed, for the average in Describe.
 		_cargo.OnWeight(weight.magnitude);
 	}
