@@ -96,11 +96,11 @@ internal sealed class CartCargo
 	{
 		get
 		{
-			PhysGrabCart c = _cart.Object != null ? _cart.Object.physGrabCart : null;
+			PhysGrabCart cart = _cart.Object != null ? _cart.Object.physGrabCart : null;
 			// Retried on each call until the inner collider is found.
-			if (_box == null && c != null && c.inCart != null)
+			if (_box == null && cart != null && cart.inCart != null)
 			{
-				_box = c.inCart.GetComponent<UnityEngine.BoxCollider>();
+				_box = cart.inCart.GetComponent<UnityEngine.BoxCollider>();
 			}
 
 			return _box;
@@ -414,10 +414,10 @@ internal sealed class CartCargo
 			QueryTriggerInteraction.Collide);
 		for (int i = 0; i < hits; i++)
 		{
-			Collider c = OverlapBuffer[i];
-			PhysGrabCart cart = c ? c.GetComponentInParent<PhysGrabCart>() : null;
+			Collider collider = OverlapBuffer[i];
+			PhysGrabCart cart = collider ? collider.GetComponentInParent<PhysGrabCart>() : null;
 			// Only the cart's inner-space collider counts, not its walls or other parts.
-			if (cart && cart.inCart == c.transform)
+			if (cart && cart.inCart == collider.transform)
 			{
 				return cart;
 			}
@@ -437,8 +437,8 @@ internal sealed class CartCargo
 
 		PhotonTransformView view = item.View;
 		Rigidbody rb = item.Rb;
-		PhysGrabCart c = CartAt(rb.worldCenterOfMass);
-		if (c && !HostInCart(view, rb, c, ExitMargin))
+		PhysGrabCart ours = CartAt(rb.worldCenterOfMass);
+		if (ours && !HostInCart(view, rb, ours, ExitMargin))
 		{
 			return true;
 		}
@@ -446,7 +446,7 @@ internal sealed class CartCargo
 		PhysGrabCart host = CartAt(view.receivedPosition + view.receivedRotation * rb.centerOfMass);
 		// There is no conflict when the host has the item in no cart, in this same cart, or in a
 		// cart that is itself predicted.
-		if (!host || host == c || Prediction.Get(host.physGrabObject) != null)
+		if (!host || host == ours || Prediction.Get(host.physGrabObject) != null)
 		{
 			return false;
 		}
