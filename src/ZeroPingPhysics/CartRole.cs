@@ -131,7 +131,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
         /// </summary>
         private void PutOnMaterials(CartModeKind mode)
         {
-            (PhysicsMaterial capsules, PhysicsMaterial cart) = mode switch
+            (PhysicsMaterial capsules, PhysicsMaterial inside) = mode switch
             {
                 CartModeKind.Dragged => (_cart.physMaterialALilSlippery, _cart.physMaterialALilSlippery),
                 CartModeKind.Handled => (_cart.physMaterialSlippery, SemiFunc.PhysicMaterialPhysGrabObject()),
@@ -149,9 +149,9 @@ namespace LobbyPatches.Features.ZeroPingPhysics
 
             foreach (Collider collider in _cart.cartInside)
             {
-                if (collider && collider.sharedMaterial != cart)
+                if (collider && collider.sharedMaterial != inside)
                 {
-                    collider.sharedMaterial = cart;
+                    collider.sharedMaterial = inside;
                 }
             }
         }
