@@ -490,7 +490,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             // position; ours from the latest pose at our speed.
             float now = Time.fixedTime;
             // The oldest recorded pose.
-            float hostTime = _puller.Peek().Time;
+            float oldest = _puller.Peek().Time;
             float usedAt = now;
             float closest = float.MaxValue;
             Vector3 ourTarget = default;
@@ -510,7 +510,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
 
             // With the history full and the oldest pose the best match, the host may steer by an
             // older pose still, so only a lower bound is given.
-            string used = _puller.Count >= PullerHistory && usedAt <= hostTime
+            string used = _puller.Count >= PullerHistory && usedAt <= oldest
                 ? "0.8 s or more"
                 : $"{(now - usedAt) * 1000:F0} ms";
             return $", host's cart steers by where we were {used} ago ({closest:F2} m from that point; " +
