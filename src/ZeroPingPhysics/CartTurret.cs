@@ -44,17 +44,17 @@ internal sealed class CartTurret
 
         var grabbing = _object.playerGrabbing;
         bool turning = false;
-        foreach (var g in grabbing)
-            if (g && g.isRotating) { turning = true; break; }
+        foreach (var grabber in grabbing)
+            if (grabber && grabber.isRotating) { turning = true; break; }
 
         // Steering by aim needs a live first grabber and at least one grabber on the handle area;
         // a grab elsewhere on the body only gets the hold-relative-to-cart branch.
-        bool takenByHost = grabbing.Count > 0 && grabbing[0] &&
+        bool aimedByGrabber = grabbing.Count > 0 && grabbing[0] &&
                            _area.listOfAllGrabbers.Count > 0;
         var cartRotation = CartRotation;
 
         Vector3 target = Vector3.zero;
-        if (takenByHost)
+        if (aimedByGrabber)
         {
             var avatar = grabbing[0].playerAvatar;
             var cam = avatar && avatar.localCamera ? avatar.localCamera.GetOverrideTransform() : null;
@@ -83,13 +83,13 @@ internal sealed class CartTurret
             var turretRotation = cartRotation * _correctorLocal;
             // With a grabber, a 10 deg error gives 8, or 0.5 × 10 = 5 without; a 30 deg error
             // gives 24 or 15, both capped to 12, so the torque cap is at most 1.2.
-            float error = (takenByHost ? 0.8f : 0.5f) * Quaternion.Angle(turretRotation, _rb.rotation);
+            float error = (aimedByGrabber ? 0.8f : 0.5f) * Quaternion.Angle(turretRotation, _rb.rotation);
             _object.OverrideAngularDrag(5f, 0.1f);
             error = Mathf.Min(error, 12f);
             _rb.AddTorque(FollowRotation(turretRotation, error * 0.1f), ForceMode.Impulse);
         }
 
-        if (takenByHost)
+        if (aimedByGrabber)
             _rb.AddForce(SemiFunc.PhysFollowPosition(_rb.position, target, _rb.linearVelocity, 5f) * 0.1f,
                          ForceMode.Impulse);
     }
