@@ -86,9 +86,9 @@ internal static class HearList {
 		var scale = Scale();
 		var width = ButtonWidth * scale;
 		var height = ButtonHeight * scale;
-		// 10 * 16 = 160 is ButtonWidth plus Margin, the same left edge as the drawn button. At
+		// ButtonWidth plus Margin gives the same left edge as the drawn button. At
 		// scale 2 on 1920×1080 this gives x 1600, y 1000, size 300×60.
-		return new Rect(Screen.width - 10 * 16 * scale, Screen.height - Margin * scale - height, width, height);
+		return new Rect(Screen.width - (ButtonWidth + Margin) * scale, Screen.height - Margin * scale - height, width, height);
 	}
 
 	/// <summary>
