@@ -182,10 +182,10 @@ internal sealed class LoadingPlayerListFeature : Feature {
 
 	// The button's rect in screen pixels (bottom-left origin), scaled as it is drawn.
 	private static Rect ButtonScreenRect() {
-		var s = Scale();
-		// 40 is Margin plus ButtonHeight; it turns the GUI's top y of 10 into a bottom-left
+		var scale = Scale();
+		// Margin plus ButtonHeight turns the GUI's top y of 10 into a bottom-left
 		// origin. At scale 2 on a 1080-pixel screen this gives x 20, y 1000, size 300×60.
-		return new Rect(Margin * s, Screen.height - 40 * s, ButtonWidth * s, ButtonHeight * s);
+		return new Rect(Margin * scale, Screen.height - (Margin + ButtonHeight) * scale, ButtonWidth * scale, ButtonHeight * scale);
 	}
 
 	private static bool IsLoading() {
