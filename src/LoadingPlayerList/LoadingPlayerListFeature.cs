@@ -56,7 +56,7 @@ internal sealed class LoadingPlayerListFeature : Feature {
 	private MenuPage _page;
 	private bool _loading;
 	private bool _opened;
-	private bool _button;
+	private bool _buttonShown;
 	private bool _shown;
 	private bool _toggleRequested;
 	/// <summary>
@@ -150,15 +150,15 @@ internal sealed class LoadingPlayerListFeature : Feature {
 		_shown = ListShown(menu);
 		// The button shows only when the list is up or no page is open, the menu can be opened,
 		// and no overlay window covers it.
-		_button = (_shown || !menu.currentMenuPage) && CanOpenMenu() && !Overlay.WindowOpen;
+		_buttonShown = (_shown || !menu.currentMenuPage) && CanOpenMenu() && !Overlay.WindowOpen;
 		// The unlock is short and renewed every frame, so the cursor locks again once the button
 		// goes away.
-		if (_button && !_shown && CursorManager.instance) CursorManager.instance.Unlock(0.1f);
-		Overlay.Hover(this, _button && ButtonScreenRect().Contains(ScreenLens.MouseSeen()));
+		if (_buttonShown && !_shown && CursorManager.instance) CursorManager.instance.Unlock(0.1f);
+		Overlay.Hover(this, _buttonShown && ButtonScreenRect().Contains(ScreenLens.MouseSeen()));
 	}
 
 	internal override void OnGUI() {
-		if (!_button) return;
+		if (!_buttonShown) return;
 		// Built on the first OnGUI call, because GUI.skin can only be read inside OnGUI.
 		_buttonStyle ??= new GUIStyle(GUI.skin.button) { fontStyle = FontStyle.Bold };
 		var cursor = ScreenLens.MouseSeenInGui();
@@ -263,7 +263,7 @@ internal sealed class LoadingPlayerListFeature : Feature {
 		_loading = false;
 		_opened = false;
 		_toggleRequested = false;
-		_button = false;
+		_buttonShown = false;
 		_shown = false;
 		Overlay.Hover(this, false);
 	}
