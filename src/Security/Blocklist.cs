@@ -22,7 +22,7 @@ namespace LobbyPatches.Features.Security
         /// <summary>Set when the file is there but could not be read: it then keeps what it holds.</summary>
         private static bool _unreadable;
 
-        /// <summary>Fires after a player is added or removed. How the menu stays level with edits elsewhere.</summary>
+        /// <summary>Fires after a player is added or removed, so the enforcer scans again on its next update.</summary>
         internal static event Action Changed;
 
         internal static IReadOnlyList<BlockedPlayer> All => Entries.All;

@@ -135,7 +135,7 @@ internal sealed class BlocklistEntries
         return true;
     }
 
-    /// <summary>Renames one player from the list's menu. An empty name is ignored.</summary>
+    /// <summary>Renames one player on the list. An empty name is ignored.</summary>
     internal bool Rename(string userId, string name)
         => userId != null && _byId.TryGetValue(userId, out var entry) && entry.Rename(CleanName(name));
 
