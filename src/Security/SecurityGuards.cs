@@ -4,7 +4,6 @@ using LobbyPatches.Features.Security.Logic;
 using Photon.Pun;
 using Photon.Realtime;
 using PhotonHashtable = ExitGames.Client.Photon.Hashtable;
-using Rules = LobbyPatches.Features.Security.Logic.TrafficRules;
 
 namespace LobbyPatches.Features.Security;
 
@@ -50,10 +49,9 @@ internal static class SecurityGuards
             // then ignored.
             if (SecurityFeature.NetworkLogging.Value) NetworkDiagnostics.LogEvent(photonEvent);
 
-            var masterClient = PhotonNetwork.MasterClient;
             // With no known host, NoActor (-1) is passed. No positive sender equals it, so a kick
             // event from any peer is then dropped.
-            if (!Rules.DropsEvent(photonEvent.Code, photonEvent.Sender, masterClient?.ActorNumber ?? TrafficRules.NoActor, Current)) return true;
+            if (!TrafficRules.DropsEvent(photonEvent.Code, photonEvent.Sender, PhotonNetwork.MasterClient?.ActorNumber ?? TrafficRules.NoActor, Current)) return true;
 
             Plugin.Logger.LogWarning($"[Security] Ignored a spoofed kick (event {photonEvent.Code}) from {NetworkDiagnostics.Describe(photonEvent.Sender)}. " +
                 "Turn off Security.KickProtection to let kicks like this through.");
@@ -78,14 +76,14 @@ internal static class SecurityGuards
             var method = ResolveMethodName(rpcData);
             // The RPC is logged before Guards is checked, so unguarded RPCs are logged too.
             if (SecurityFeature.NetworkLogging.Value) NetworkDiagnostics.LogRpc(method, sender, rpcData);
-            if (!Rules.Guards(method, Current)) return true;
+            if (!TrafficRules.Guards(method, Current)) return true;
 
             var view = rpcData[ViewIdKey] is int viewId ? PhotonNetwork.GetPhotonView(viewId) : null;
             // A missing view, or one without an owner, gives NoActor, and DropsRpc never drops
             // that.
             var ownerActor = view != null && view.Owner != null ? view.OwnerActorNr : TrafficRules.NoActor;
             // A null sender counts as actor 0, the server, and is never dropped.
-            if (!Rules.DropsRpc(method, sender?.ActorNumber ?? 0, sender?.IsMasterClient ?? false, ownerActor, Current)) return true;
+            if (!TrafficRules.DropsRpc(method, sender?.ActorNumber ?? 0, sender?.IsMasterClient ?? false, ownerActor, Current)) return true;
 
             // DropsRpc returned true only if ownerActor is not NoActor, which needs a view with an
             // owner, so view is not null here.
