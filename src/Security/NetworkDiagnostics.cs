@@ -84,7 +84,7 @@ internal sealed class NetworkDiagnostics : IInRoomCallbacks
         {
             // Key 0 holds the target view id. When it is absent or not an int, the target part is
             // left off.
-            var target = rpcData != null && rpcData[(byte)0] is int viewId ? $" -> view {viewId}" : "";
+            var target = rpcData != null && rpcData[SecurityGuards.ViewIdKey] is int viewId ? $" -> view {viewId}" : "";
             Plugin.Logger.LogInfo($"[Security] rpc '{method ?? "?"}' from {Describe(sender)}{target}.");
         }
         catch (Exception e) { SecurityFeature.Instance?.ReportError("NetworkLogging.Rpc", e); }

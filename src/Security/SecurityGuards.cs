@@ -20,7 +20,7 @@ namespace LobbyPatches.Features.Security;
 internal static class SecurityGuards
 {
     // Keys of the RPC hashtable.
-    private const byte ViewIdKey = 0;
+    internal const byte ViewIdKey = 0;
     /// <summary>
     /// Key 3 carries the method name as a string and key 5 carries it as an index.
     /// ResolveMethodName checks key 5 first.
