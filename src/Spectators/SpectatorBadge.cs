@@ -163,7 +163,6 @@ internal sealed class SpectatorBadge : MonoBehaviour
 
         // textBounds is in the anchor's local space, which is the badge's parent
         // space: sit just right of the text's right edge, centred on its middle.
-        var iconY = bounds.center.y;
-        _rect.localPosition = new Vector3(bounds.max.x + (fontSize * 0.35f), iconY, 0.0f);
+        _rect.localPosition = new Vector3(bounds.max.x + (fontSize * 0.35f), bounds.center.y, 0.0f);
     }
 }

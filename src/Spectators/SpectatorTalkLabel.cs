@@ -240,8 +240,7 @@ internal sealed class SpectatorTalkLabel : WorldSpaceUIChild
         }
 
         bool hearing = SpectatorVoices.IsHearing;
-        Color color = hearing ? SpectatorListUI.TalkingNameColor : MutedColor;
-        _text.color = Color.Lerp(_text.color, color, Time.deltaTime * FadeSpeed);
+        _text.color = Color.Lerp(_text.color, hearing ? SpectatorListUI.TalkingNameColor : MutedColor, Time.deltaTime * FadeSpeed);
         _icon.color = Color.Lerp(_icon.color, hearing ? SpectatorBadge.Tint : MutedColor, Time.deltaTime * FadeSpeed);
 
         // Shrink rapidly with distance, and scale the icon with it, 0.6 of the font size as on the

@@ -185,8 +185,7 @@ internal static class SpectatorTracker
                 continue;
             }
 
-            PlayerAvatar target = Avatars[targetIndex];
-            TargetBySpectator[Avatars[spectatorIndex]] = target;
+            TargetBySpectator[Avatars[spectatorIndex]] = Avatars[targetIndex];
 
             int actor = Snapshots[targetIndex].Actor;
             if (!SpectatorsByTarget.TryGetValue(actor, out List<PlayerAvatar> list))

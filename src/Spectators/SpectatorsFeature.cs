@@ -135,9 +135,8 @@ internal sealed class SpectatorsFeature : Feature
             foreach (var player in SemiFunc.PlayerGetList())
                 if (player && player.worldSpaceUIPlayerName && player.worldSpaceUIPlayerName.text)
                 {
-                    var target = player;
                     SpectatorBadge.AttachTo(player.worldSpaceUIPlayerName.text,
-                        () => target, 2f);
+                        () => player, 2f);
                 }
 
         if (SpectateNameUI.instance && SpectateNameUI.instance.Text)
@@ -146,9 +145,8 @@ internal sealed class SpectatorsFeature : Feature
         foreach (var listed in Object.FindObjectsByType<MenuPlayerListed>(FindObjectsSortMode.None))
             if (listed.playerName)
             {
-                var entry = listed;
                 SpectatorBadge.AttachTo(listed.playerName,
-                    () => entry ? entry.playerAvatar : null, 1f);
+                    () => listed ? listed.playerAvatar : null, 1f);
             }
     }
 
