@@ -47,13 +47,13 @@ internal static class EyeIcon
                 // The lid is a parabola in x. At the middle its half-height is about 9.5; at a
                 // quarter width it is 0.75 × 9.5 ≈ 7.1; at the tips it is 0.
                 var lidHalf = (1f - profile * profile) * halfHeight;
-                var toLid = Mathf.Abs(dy) <= lidHalf;
+                var inLid = Mathf.Abs(dy) <= lidHalf;
                 // The outline is the 2.4 pixel band just inside the lid curve.
-                var toEdge = toLid && Mathf.Abs(dy) > lidHalf - OutlineThickness;
-                var toPupil = dx * dx + dy * dy <= PupilRadius * PupilRadius;
+                var onEdge = inLid && Mathf.Abs(dy) > lidHalf - OutlineThickness;
+                var inPupil = dx * dx + dy * dy <= PupilRadius * PupilRadius;
                 // The pupil is clipped to the lid. Every pixel is white and only alpha varies, so
                 // the Image colour tints the whole icon.
-                pixels[y * Width + x] = toEdge || (toLid && toPupil)
+                pixels[y * Width + x] = onEdge || (inLid && inPupil)
                     ? new Color32(255, 255, 255, 255)
                     : new Color32(255, 255, 255, 0);
             }

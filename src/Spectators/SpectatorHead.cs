@@ -237,18 +237,18 @@ internal sealed class SpectatorHead
 
     private static void UseDeadEyes(Transform side)
     {
-        var sprite = side.Find("Eyes");
-        var eyes = sprite ? sprite.GetComponentInChildren<RawImage>(true) : null;
-        var defaultEyes = side.Find("Head Sprite") as RectTransform;
-        if (!eyes || !defaultEyes)
+        var eyesObject = side.Find("Eyes");
+        var eyes = eyesObject ? eyesObject.GetComponentInChildren<RawImage>(true) : null;
+        var headSprite = side.Find("Head Sprite") as RectTransform;
+        if (!eyes || !headSprite)
             return;
 
         eyes.texture = DeadEyesTexture;
-        var original = defaultEyes.GetComponent<RawImage>();
+        var original = headSprite.GetComponent<RawImage>();
         if (original)
             eyes.uvRect = original.uvRect;
         // The eyes are centred on the head sprite's rect in world space and reuse its UV rect.
-        eyes.rectTransform.position = defaultEyes.TransformPoint(defaultEyes.rect.center);
+        eyes.rectTransform.position = headSprite.TransformPoint(headSprite.rect.center);
     }
 
     private static Texture2D DeadEyesTexture => _deadEyes ? _deadEyes : _deadEyes = CreateDeadEyes();

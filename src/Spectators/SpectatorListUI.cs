@@ -188,8 +188,8 @@ internal sealed class SpectatorListUI : MonoBehaviour
         // Rows are listed only while the local avatar exists and is enabled and the HUD is shown.
         // Otherwise dead stays null and the list fades out.
         var dead = local && !local.isDisabled && !hudHidden ? SpectatorTracker.DeadPlayers : null;
-        var alive = dead is { Count: > 0 };
-        if (alive)
+        var visible = dead is { Count: > 0 };
+        if (visible)
         {
             // With names hidden, the header shows only the count and no rows are listed.
             var shown = SpectatorsFeature.ShowNames.Value && SpectatorAccessSync.AllowsNames ? dead! : NoRows;
@@ -206,7 +206,7 @@ internal sealed class SpectatorListUI : MonoBehaviour
         // takes about 0.17 s.
         _group.alpha = Overlay.MenuOpen
             ? 0
-            : Mathf.MoveTowards(_group.alpha, alive ? 1 : 0, Time.deltaTime * FadeSpeed);
+            : Mathf.MoveTowards(_group.alpha, visible ? 1 : 0, Time.deltaTime * FadeSpeed);
     }
 
     private bool SameAsShown(IReadOnlyList<PlayerAvatar> spectators)
@@ -360,14 +360,14 @@ internal sealed class SpectatorListUI : MonoBehaviour
     {
         // Used as a Lerp fraction, so the color moves about 10 × deltaTime of the remaining gap
         // per frame (about 0.17 at 60 fps). The fraction is clamped at 1 on long frames.
-        var dt = Time.deltaTime * TalkFadeSpeed;
+        var blend = Time.deltaTime * TalkFadeSpeed;
         for (var i = 0; i < _shown.Count; i++)
         {
             // Safe because Rebuild keeps at least as many rows as shown players.
             var row = _rows[i];
             var player = _shown[i];
             var target = SpectatorVoices.IsTalkingUnmuted(player) ? TalkingNameColor : IdleNameColor;
-            row.Name.color = Color.Lerp(row.Name.color, target, dt);
+            row.Name.color = Color.Lerp(row.Name.color, target, blend);
 
             var watching = SpectatorTracker.TargetOf(player) == local;
             // Checking activeSelf avoids calling SetActive every frame.
