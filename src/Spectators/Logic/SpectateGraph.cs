@@ -55,8 +55,7 @@ internal sealed class SpectateGraph
     /// </summary>
     internal int TargetOf(int spectator)
     {
-        int target;
-        return _targetBySpectator.TryGetValue(spectator, out target) ? target : -1;
+        return _targetBySpectator.TryGetValue(spectator, out int target) ? target : -1;
     }
 
     /// <summary>
@@ -90,7 +89,7 @@ internal sealed class SpectateGraph
 
         // A guess needs the alive side to be unambiguous: one alive player, and dead
         // bodies to implicate. Several alive modded players can't be told apart.
-        int guess = alive == 1 & guessUnmodded ? lastAlive : NoActor;
+        int guess = alive == 1 && guessUnmodded ? lastAlive : NoActor;
         for (int i = 0; i < players.Count; i++)
         {
             SpectatorSnapshot player = players[i];
