@@ -364,17 +364,17 @@ internal sealed class PredictedBody : IGameBody
         // last received state by the time since it arrived
         bool idle = View.isSleeping;
         // This is the seconds elapsed since the last host state arrived, used to extrapolate it.
-        float now = Time.time - View.receivedLocalTime;
+        float sinceReceived = Time.time - View.receivedLocalTime;
         var target = idle
             ? View.m_NetworkPosition
-            : BlendMotion.HostPosition(View.receivedPosition, View.receivedVelocity, asleep: false, now);
+            : BlendMotion.HostPosition(View.receivedPosition, View.receivedVelocity, asleep: false, sinceReceived);
         var targetRotation = idle
             ? View.m_NetworkRotation
-            : BlendMotion.HostRotation(View.receivedRotation, View.receivedAngularVelocity, asleep: false, now);
+            : BlendMotion.HostRotation(View.receivedRotation, View.receivedAngularVelocity, asleep: false, sinceReceived);
         Vector3 targetVelocity = idle ? Vector3.zero : BlendMotion.HostMotion(
-            View.receivedVelocity, asleep: false, now);
+            View.receivedVelocity, asleep: false, sinceReceived);
         Vector3 targetSpin = idle ? Vector3.zero : BlendMotion.HostMotion(
-            View.receivedAngularVelocity, asleep: false, now);
+            View.receivedAngularVelocity, asleep: false, sinceReceived);
 
         bool settled = BlendMotion.Step(
             Rb.position, Rb.rotation, target, targetRotation, targetVelocity, targetSpin,
