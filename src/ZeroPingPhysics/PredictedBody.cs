@@ -527,7 +527,7 @@ internal sealed class PredictedBody : IGameBody
 
         // The expected strength is 1 + 0.2 per upgrade, so 3 upgrades expect 1.60 and an unknown
         // -1 shows 0.80.
-        text += $", grab strength {holder.grabStrength:F2} (upgrades {upgrades}, expect {1f + 0.2f * upgrades:F2})";
+        text += $", grab strength {holder.grabStrength:F2} (upgrades {upgrades}, expect {1f + UpgradeStrength.GrabPerUpgrade * upgrades:F2})";
 
         // The note appears only when the host's recorded strength differs from the holder's.
         if (HostStrength.TryGet(holder, out float host, out float hostThrow) && !Mathf.Approximately(host, holder.grabStrength))

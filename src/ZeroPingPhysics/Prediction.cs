@@ -515,14 +515,13 @@ namespace LobbyPatches.Features.ZeroPingPhysics
             {
                 // Speeds are compared squared. Below 0.3 m/s, that is 0.09 squared, for both the
                 // contact and the player's own motion, a touch is only a rest and starts nothing.
-                const float touchSpeed = 0.3f;
-                if (collision.relativeVelocity.sqrMagnitude < touchSpeed * touchSpeed &&
-                    player.rb.linearVelocity.sqrMagnitude < touchSpeed * touchSpeed)
+                if (collision.relativeVelocity.sqrMagnitude < PlayerPushSpeed * PlayerPushSpeed &&
+                    player.rb.linearVelocity.sqrMagnitude < PlayerPushSpeed * PlayerPushSpeed)
                     return;
 
                 // A player touch starts the chain at depth 1 with the full 0.75 grace, as if the
                 // player were a grabbed body.
-                Begin(self, depth: 1, grace: 0.75f);
+                Begin(self, depth: 1, grace: Lifecycle.ContactGraceSeconds);
                 return;
             }
 
@@ -543,7 +542,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
                 return;
 
             // Each link breaks a bit earlier than the one before, so a chain peters out.
-            float grace = Mathf.Min(0.75f, source.GraceRemaining - GraceSpreadLoss);
+            float grace = Mathf.Min(Lifecycle.ContactGraceSeconds, source.GraceRemaining - GraceSpreadLoss);
             if (grace <= 0f)
                 return;
 

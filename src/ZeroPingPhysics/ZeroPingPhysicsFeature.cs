@@ -137,7 +137,7 @@ internal sealed class ZeroPingPhysicsFeature : Feature
 
         var message = Connection.Paused
             ? $"Paused: ping {ping} ms has stayed above {threshold} ms; the host runs too far behind to predict against. Objects are host-driven until it recovers."
-            : $"Resumed: ping {ping} ms is back below {(int)(threshold * 0.75f)} ms.";
+            : $"Resumed: ping {ping} ms is back below {(int)(threshold * ConnectionGate.ResumeShare)} ms.";
 
         Plugin.Logger.LogInfo($"[ZeroPingPhysics] {message}");
 
