@@ -10,10 +10,6 @@ namespace LobbyPatches.Features.ZeroPingPhysics;
 /// </summary>
 internal sealed class ServerGhost
 {
-    /// <summary>
-    /// The material and its colour texture are static and shared by every ghost, so all ghosts draw
-    /// with whichever opacity was applied last.
-    /// </summary>
     private readonly Transform _root;
 
     private Vector3 _position;
@@ -25,6 +21,10 @@ internal sealed class ServerGhost
     private static readonly Color Tint = new Color(0.6f, 0.9f, 1f, 1f);
     private const float FollowSpeed = 25f;
 
+    /// <summary>
+    /// The material and its colour texture are static and shared by every ghost, so all ghosts draw
+    /// with whichever opacity was applied last.
+    /// </summary>
     private static Material? _material;
     private static Texture2D? _texture;
     private static float _materialOpacity = -1f;
