@@ -241,10 +241,9 @@ internal static class PlayerContextMenu
                 var rect = new Rect(x, y, innerWidth, ItemHeight);
                 if (ScreenLens.Button(rect, label, _item, mouseScaled))
                 {
-                    PlayerMenuOption chosen = option;
                     // Choose is deferred because it closes the panel and clears Shown, which is
                     // still being enumerated here.
-                    Defer(() => Choose(chosen));
+                    Defer(() => Choose(option));
                 }
                 y += ItemHeight + ItemGap;
             }
