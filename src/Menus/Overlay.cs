@@ -228,7 +228,7 @@ internal static class Overlay
         if (!TryMenuToScreen(world, out Vector2 seenAnchor) ||
             !TryMenuToScreen(tr.position, out Vector2 seenPos)) return;
 
-        ((Graphic)image).rectTransform.GetWorldCorners(CursorCorners);
+        image.rectTransform.GetWorldCorners(CursorCorners);
         // GetWorldCorners gives bottom-left, top-left, top-right, bottom-right, so 1 is top-left
         // and 3 is bottom-right.
         if (!TryMenuToScreen(CursorCorners[1], out Vector2 seenTopLeft) ||
@@ -266,7 +266,7 @@ internal static class Overlay
         // image from corner 0 (bottom-left) to corner 2 (top-right). Unclamped, so points outside
         // the view extrapolate.
         Vector3 menu = overlay.overlayCamera.WorldToViewportPoint(world);
-        ((Graphic)main.overlayRawImage).rectTransform.GetWorldCorners(OverlayCorners);
+        main.overlayRawImage.rectTransform.GetWorldCorners(OverlayCorners);
         screen = new Vector2(
             Mathf.LerpUnclamped(OverlayCorners[0].x, OverlayCorners[2].x, menu.x),
             Mathf.LerpUnclamped(OverlayCorners[0].y, OverlayCorners[2].y, menu.y));

@@ -2,7 +2,6 @@ using System;
 using LobbyPatches.Features.Menus.Logic;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
-using UnityEngine.UI;
 
 namespace LobbyPatches.Features.Menus;
 
@@ -44,7 +43,7 @@ internal static class ScreenLens
         RenderTextureMain main = RenderTextureMain.instance;
         if (!lens.Active || !main || !main.overlayRawImage) return pixel;
 
-        ((Graphic)main.overlayRawImage).rectTransform.GetWorldCorners(Corners);
+        main.overlayRawImage.rectTransform.GetWorldCorners(Corners);
         Vector2 bottomLeft = Corners[0];
         Vector2 size = (Vector2)Corners[2] - bottomLeft;
         if (size.x < 1f || size.y < 1f) return pixel;   // source not laid out yet
