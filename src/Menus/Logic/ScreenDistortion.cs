@@ -86,14 +86,14 @@ internal static class ScreenDistortion
             // Forward differences with a step of 1e-3 give the columns of the Jacobian.
             Vector2 byX = (Distort(estimate + new Vector2(1e-3f, 0f), settings) - at) / 1e-3f;
             Vector2 byY = (Distort(estimate + new Vector2(0f, 1e-3f), settings) - at) / 1e-3f;
-            float detd = byX.x * byY.y - byY.x * byX.y;
+            float determinant = byX.x * byY.y - byY.x * byX.y;
             // A singular or non-finite Jacobian gives up and returns the source.
-            if (!IsFinite(detd) || Math.Abs(detd) < 1e-6f) return source;
+            if (!IsFinite(determinant) || Math.Abs(determinant) < 1e-6f) return source;
 
             // Inverse of the 2×2 Jacobian applied to the miss.
             Vector2 step = new Vector2(
                 byY.y * missBy.x - byY.x * missBy.y,
-                byX.x * missBy.y - byX.y * missBy.x) / detd;
+                byX.x * missBy.y - byX.y * missBy.x) / determinant;
 
             estimate += step;
             if (!IsFinite(estimate.x) || !IsFinite(estimate.y)) return source;
