@@ -236,8 +236,8 @@ internal static class Overlay
 
         Vector2 cursorPos = Input.mousePosition;
         // Dividing by scale gives the sprite's offset from its pivot at scale 1.
-        Vector2 seenRow = (seenTopLeft - seenPos) / scale;
-        Vector2 offsetPixels = seenAnchor - cursorPos + seenRow;
+        Vector2 topLeftFromPivot = (seenTopLeft - seenPos) / scale;
+        Vector2 offsetPixels = seenAnchor - cursorPos + topLeftFromPivot;
         // Screen y grows upward and GUI y grows downward, so y is negated.
         Vector2 guiOffset = new Vector2(offsetPixels.x, -offsetPixels.y);
         Vector2 sizePixels = new Vector2(
@@ -265,11 +265,11 @@ internal static class Overlay
         // This gives viewport coordinates from 0 to 1, which are then spread over the overlay
         // image from corner 0 (bottom-left) to corner 2 (top-right). Unclamped, so points outside
         // the view extrapolate.
-        Vector3 menu = overlay.overlayCamera.WorldToViewportPoint(world);
+        Vector3 viewport = overlay.overlayCamera.WorldToViewportPoint(world);
         main.overlayRawImage.rectTransform.GetWorldCorners(OverlayCorners);
         screen = new Vector2(
-            Mathf.LerpUnclamped(OverlayCorners[0].x, OverlayCorners[2].x, menu.x),
-            Mathf.LerpUnclamped(OverlayCorners[0].y, OverlayCorners[2].y, menu.y));
+            Mathf.LerpUnclamped(OverlayCorners[0].x, OverlayCorners[2].x, viewport.x),
+            Mathf.LerpUnclamped(OverlayCorners[0].y, OverlayCorners[2].y, viewport.y));
         return true;
     }
 }
