@@ -96,12 +96,12 @@ internal static class PlayerRows
         if (!slider || slider.playerPhoton == null || slider.playerPhoton.IsLocal) return;
         if (!Seen.Add(slider)) return;
 
-        var audio = slider.GetComponent<MenuSlider>();
+        var menuSlider = slider.GetComponent<MenuSlider>();
         var element = slider.GetComponentInChildren<MenuElementSliderPlayerMicGainSteam>(true);
         // Name and icon may be null. TryFindNameUnderMouse skips rows without a name.
         Scratch.Add(new Row(
             slider.playerPhoton,
-            audio ? audio.elementNameText : null,
+            menuSlider ? menuSlider.elementNameText : null,
             element ? element.icon : null,
             page, EscHalfHeight));
     }
