@@ -42,17 +42,17 @@ internal sealed class GunRole
     // The state the trigger decides on: a plain gun's, or a revolver's chamber as well.
     private GunState State(PhysGrabObject o, int rounds)
     {
-        bool held = o.rb.isKinematic;
+        bool kinematic = o.rb.isKinematic;
         if (!_revolver)
-            return GunState.Gun(held, Gun.hasOneShot, Gun.stateCurrent == ItemGun.State.Idle, rounds);
+            return GunState.Gun(kinematic, Gun.hasOneShot, Gun.stateCurrent == ItemGun.State.Idle, rounds);
 
         var equippable = _revolver.itemEquippable;
         // Reads as equipped, or dead; a missing equippable drops only the first part.
-        bool mildGlass = equippable && equippable.isEquipped || o.dead;
-        return GunState.Revolving(held, new RevolverTrigger(
+        bool blocked = equippable && equippable.isEquipped || o.dead;
+        return GunState.Revolving(kinematic, new RevolverTrigger(
             _revolver.currentState, _revolver.chamberAngle, _revolver.chamberSpeed,
             _revolver.loadedChambers, _revolver.alignmentTolerance, _revolver.settlingSpeed,
-            rounds, _revolver.shootCooldownTimer, mildGlass));
+            rounds, _revolver.shootCooldownTimer, blocked));
     }
 
     internal string Describe(PhysGrabObject o, Rigidbody rb, PhotonTransformView view, PhysGrabber holder)
