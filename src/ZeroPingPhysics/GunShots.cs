@@ -109,7 +109,7 @@ internal static class GunShots
             if (pred == null || !pred.IsLocal || !gun || !gun.gunMuzzle || !view || view.ViewID == 0) return true;
 
             var track = pred.AimTrack;
-            double apparent = PhotonNetwork.Time;
+            double serverNow = PhotonNetwork.Time;
             var muzzle = gun.gunMuzzle;
             var muzzlePosition = muzzle.position;
             var muzzleForward = muzzle.forward;
@@ -120,7 +120,7 @@ internal static class GunShots
                 Player = player,
                 Gun = gun,
                 Track = track,
-                ClickServerTime = apparent,
+                ClickServerTime = serverNow,
                 // Relative to the body, so the shot can be matched against its recorded poses.
                 MuzzleOffset = Quaternion.Inverse(o.transform.rotation) * (muzzlePosition - o.transform.position),
                 MuzzleForwardLocal = Quaternion.Inverse(o.transform.rotation) * muzzleForward,
@@ -132,12 +132,12 @@ internal static class GunShots
             bool played = slot.Click(o, Time.unscaledTimeAsDouble);
 
             // The timer declined the press: the original runs and sends it at once.
-            if (!Timer.Click(Prediction.Timeline, track, apparent, Time.unscaledTimeAsDouble, shot, out var plan))
+            if (!Timer.Click(Prediction.Timeline, track, serverNow, Time.unscaledTimeAsDouble, shot, out var plan))
                 return true;
 
             shot.Hold = plan.Hold;
             // Where the gun pointed a hold before the click.
-            if (track != null && track.Sample(apparent - plan.Hold, out _, out var rotationThen))
+            if (track != null && track.Sample(serverNow - plan.Hold, out _, out var rotationThen))
             {
                 shot.ForwardWithoutHold = rotationThen * shot.MuzzleForwardLocal;
                 shot.HasForwardWithoutHold = true;
@@ -214,7 +214,7 @@ internal static class GunShots
             if (!SemiFunc.MasterOnlyRPC(_info)) return;
 
             // Half the random spread is taken as the most a bullet can stray.
-            float magazineSpread = __instance.gunRandomSpread / 2f;
+            float halfSpread = __instance.gunRandomSpread / 2f;
 
             // Once per press: which of our recorded poses the host's shot came from, relative to the
             // click.
@@ -222,20 +222,20 @@ internal static class GunShots
             if (!shot.Measured && shot.Track is { } track)
             {
                 shot.Measured = true;
-                var board = Prediction.Timeline;
-                double worstLag = board.InputLegs, naturalLag = board.ToLocal(_info.SentServerTime);
-                double ourLag = track.ShotLag(naturalLag, _endPosition, shot.MuzzleOffset, shot.MuzzleForwardLocal,
-                    ShotTiming.MinLag(worstLag), ShotTiming.MaxLag(worstLag),
-                    ShotMatchAngle + magazineSpread, out float offTrack, out float speedAtIt);
+                var timeline = Prediction.Timeline;
+                double inputLegs = timeline.InputLegs, fireTime = timeline.ToLocal(_info.SentServerTime);
+                double ourLag = track.ShotLag(fireTime, _endPosition, shot.MuzzleOffset, shot.MuzzleForwardLocal,
+                    ShotTiming.MinLag(inputLegs), ShotTiming.MaxLag(inputLegs),
+                    ShotMatchAngle + halfSpread, out float offTrack, out float speedAtIt);
                 if (ourLag >= 0)
                 {
                     // Local time of the matched pose relative to the click; for example, fired 300
                     // ms after the click with a lag of 250 ms puts the pose 50 ms after.
-                    double proof = naturalLag - ourLag - shot.ClickServerTime;
-                    against = $"; it came from our pose {System.Math.Abs(proof) * 1000:F0} ms " +
-                        $"{(proof < 0 ? "before" : "after")} the click " +
+                    double poseAfterClick = fireTime - ourLag - shot.ClickServerTime;
+                    against = $"; it came from our pose {System.Math.Abs(poseAfterClick) * 1000:F0} ms " +
+                        $"{(poseAfterClick < 0 ? "before" : "after")} the click " +
                         $"(lag {ourLag * 1000:F0} ms at {speedAtIt:F0} deg/s, {offTrack:F1} deg off, " +
-                        $"fired {(naturalLag - shot.ClickServerTime) * 1000:F0} ms after the click)";
+                        $"fired {(fireTime - shot.ClickServerTime) * 1000:F0} ms after the click)";
                 }
                 else
                 {
@@ -256,7 +256,7 @@ internal static class GunShots
                 : "";
             Debug(__instance,
                 $"host's shot {Vector3.Angle(shot.MuzzleForward, aim):F1} deg, {across:F2} m from where ours pointed at the click " +
-                $"({(_surfaceHit ? $"hit {aim.magnitude:F1} m away" : "no hit")}, spread up to {magazineSpread:F1} deg)" +
+                $"({(_surfaceHit ? $"hit {aim.magnitude:F1} m away" : "no hit")}, spread up to {halfSpread:F1} deg)" +
                 $"{holdEffect}{against}");
         }
         catch (System.Exception e) { Report("GunShots.Bullet", e); }
