@@ -41,7 +41,7 @@ internal sealed class HoldAim
 
         // Without a usable camera, or while the object is turned by hand, the pending turn is
         // dropped rather than kept for later.
-        if (!TargetCamera(holder, out var camera))
+        if (!TargetCamera(holder, out _))
         {
             _steering.ForgetTurn();
             return;

@@ -11,7 +11,7 @@ namespace LobbyPatches.Features.ZeroPingPhysics
         /// <summary>
         /// Unity's bool conversion is false for a destroyed collider as well as for null.
         /// </summary>
-        public bool Exists(Collider collider) { return (bool)(UnityEngine.Object)collider; }
+        public bool Exists(Collider collider) { return collider; }
         public bool Ignored(Collider a, Collider b) { return Physics.GetIgnoreCollision(a, b); }
         public void SetIgnored(Collider a, Collider b, bool ignored) { Physics.IgnoreCollision(a, b, ignored); }
 
